@@ -1,0 +1,200 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using PI.Data;
+using PI.Escalation.Data;
+using PI.Escalation.Model;
+using WELMERIA.Utilities;
+using CH.Business;
+using PI.Entity;
+using System.ServiceModel.Web;
+using CommunicationHub.Model;
+using CommunicationHub.ADOConnection;
+using System.Data.SqlClient;
+using System.Web;
+using System.Web.Configuration;
+using HtmlRenderer;
+using PdfSharp;
+using PdfSharp.Pdf;
+
+namespace PI.EscalationBusiness
+{
+    public partial class BLEscalationExecutionDetails
+    {
+
+        EscalationADOConnection loData = new EscalationADOConnection();
+
+
+        /// <summary>
+        /// Builds the recipient list for one escalation step from every listed user group, plus the
+        /// allocator or responsible person when Recipient names them. Returns null if anything
+        /// throws, after logging the error.
+        /// </summary>
+        public UserItemDetails GetUserDetails(string Recipient, string UserGroupIDs, long AllocatorID, long ResponsibleID, long? TaskID, long? InspectionID, Guid? DocumentID,string EmailId="", long? entityId=0, int? productId=0)
+        {
+
+            try
+            {
+                DataTable ds = new DataTable();
+                List<CH_tblEmployeeBasics> Users = new List<CH_tblEmployeeBasics>();
+                UserItemDetails details = new UserItemDetails();
+                long Ugroup = 0;
+
+                // Each comma-separated entry must parse as a number. An empty string or a
+                // non-numeric entry throws here, which ends in the null return.
+                foreach (string items in UserGroupIDs.Split(','))
+                {
+                    Ugroup = Convert.ToInt64(items);
+                    if (Ugroup > 0)
+                    {
+                        // A zero or negative group id skips this lookup, but the allocator and
+                        // responsible checks below still run for that entry.
+                        ds = loData.GetUserDetailsDetails(Ugroup, TaskID, InspectionID, DocumentID, productId, entityId);
+                        if (ds.Rows.Count > 0)
+                        {
+
+                            // This replaces Users rather than appending to it. If a group returns
+                            // no rows, the list from the previous group is kept and merged into
+                            // details a second time.
+                            Users = (from item in ds.AsEnumerable()
+                                     select new CH_tblEmployeeBasics
+                                     {
+                                         EmployeeId = item.Field<int>("EmployeeId"),
+                                         EmailId = item.Field<string>("EmailId"),
+                                         EmployeeName = item.Field<string>("EmployeeName")
+
+                                     }).ToList();
+                        }
+                    }
+
+                    // The block below runs once per group entry. With several entries, the
+                    // allocator or responsible person is added to details once for each of them.
+                    using (pidevEntities context = new pidevEntities())
+                    {
+                        
+                        #region[Allocator and Responsible User IDs]
+                        if (Recipient == PI.Entity.Recipient.Allocator.ToString() && AllocatorID > 0)
+                        {
+                            Users.Add(new CH_tblEmployeeBasics
+                            {
+                                EmployeeId = Convert.ToInt32(AllocatorID),
+
+                            });
+                        }
+
+                        if (Recipient == PI.Entity.Recipient.Responsible.ToString() && ResponsibleID > 0)
+                        {
+                            Users.Add(new CH_tblEmployeeBasics
+                            {
+                                EmployeeId = Convert.ToInt32(ResponsibleID),
+
+                            });
+                        }
+
+                        #endregion
+                        if (Users.Count > 0)
+                        {
+                            // CH_tblEmployeeBasics is compared by reference here, so rows for the
+                            // same employee from different sources are not merged.
+                            Users = Users.Distinct().ToList();
+                            // Each array gets one slot beyond the user count. This spare last slot
+                            // is where EmailId is written further down; if it stays unused it
+                            // keeps null, null and 0.
+                            string[] emailIds = new string[Users.Count + 1];
+                            string[] userNames = new string[Users.Count + 1];
+                            int[] UserIds = new int[Users.Count + 1];
+
+
+                            for (int k = 0; k < Users.Count; k++)
+                            {
+                                int userId = Users[k].EmployeeId;
+                                UserIds[k] = userId;
+                                // Allocator and responsible entries carry only an id, so their
+                                // address and name are looked up by EmployeeId.
+                                if (string.IsNullOrEmpty(Users[k].EmailId))
+                                {
+                                    emailIds[k] = context.CH_tblEmployeeBasics.Where(a => a.EmployeeId.Equals(userId)).Select(a => a.EmailId).FirstOrDefault();
+                                    userNames[k] = context.CH_tblEmployeeBasics.Where(a => a.EmployeeId.Equals(userId)).Select(a => a.EmployeeName).FirstOrDefault();
+                                }
+                                else
+                                {
+                                    emailIds[k] = Users[k].EmailId;
+                                    userNames[k] = Users[k].EmployeeName;
+                                }
+
+                            }
+                            // From the second group entry onward, the arrays are appended. Each
+                            // appended block brings its own spare slot, so the total length is the
+                            // sum of (count + 1) over all blocks.
+                            if (details.emailIDs != null)
+                            {
+                                var strEmailIds = new List<string>(details.emailIDs.Concat(emailIds));
+                                details.emailIDs = strEmailIds.ToArray();
+                                var strUserNames = new List<string>(details.userNames.Concat(userNames));
+                                details.userNames = strUserNames.ToArray();
+                                var strUserIds = new List<int>(details.UserIds.Concat(UserIds));
+                                details.UserIds = strUserIds.ToArray();
+                            }
+                            else
+                            {
+                                details.emailIDs = emailIds;
+                                details.userNames = userNames;
+                                details.UserIds = UserIds;
+                            }
+
+                            if (details != null)
+                            {
+                                // Only the last slot of the combined array receives EmailId. Spare
+                                // slots left over from earlier blocks stay null.
+                                int i = details.emailIDs.Length;
+
+                                if (!string.IsNullOrEmpty(EmailId))
+                                {
+                                    i -= 1;
+                                    details.emailIDs[i] = EmailId;
+                                    string Username = "";
+                                    int UserIds1 = 0;
+                                    // The name and id are looked up by address. The fallback is
+                                    // used when either lookup finds nothing, and in that case
+                                    // UserIds keeps 0 for this slot.
+                                    Username = context.CH_tblEmployeeBasics.Where(a => a.EmailId.Equals(EmailId)).Select(a => a.EmployeeName).FirstOrDefault();
+                                    UserIds1 = context.CH_tblEmployeeBasics.Where(a => a.EmailId.Equals(EmailId)).Select(a => a.EmployeeId).FirstOrDefault();
+                                    if ((!string.IsNullOrEmpty(Username)) && UserIds1 > 0)
+                                    {
+                                        details.userNames[i] = Username;
+                                        details.UserIds[i] = UserIds1;
+                                    }
+                                    else 
+                                    {
+                                        details.userNames[i] = "Sir/Madam";
+                                    }
+
+                                }
+                            }
+                        }
+                    }
+
+                }
+
+                return details;
+            }
+            catch (Exception ex)
+            {
+                Logger.ErrorLog("Function Error in GetUserIds()" + ex.Message, "");
+            }
+
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Holds three parallel arrays, where index k in each refers to the same recipient.
+    /// </summary>
+    public class UserItemDetails
+    {
+        public int[] UserIds { get; set; }
+        public string[] emailIDs { get; set; }
+        public string[] userNames { get; set; }
+    }
+}
