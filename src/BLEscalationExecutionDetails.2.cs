@@ -1,9 +1,6 @@
-using CH_ADOManager;
 using CH.Business;
 using CH.Data;
-using PDF_Report;
 using PI.Data;
-using PI.Escalation.Business;
 using PI.Escalation.Data;
 using PI.Escalation.Model;
 using PI.Entity;
@@ -13,12 +10,9 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Data.SqlClient;
-using PI.Entity.Common;
-using PI.Entity.Framework;
 using System.Configuration;
 using System.Web;
 using System.Globalization;
-using PI.Escalation.Data.domainClasses;
 
 namespace PI.EscalationBusiness
 {

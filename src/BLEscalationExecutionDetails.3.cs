@@ -1,7 +1,7 @@
 using PI.Data;
 using PI.Escalation.Data;
 using PI.Escalation.Model;
-using SHLOK.Utilities;
+using WELMERIA.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -467,7 +467,7 @@ namespace PI.EscalationBusiness
                 PdfGenerateConfig config = new PdfGenerateConfig();
                 PdfSharp.PageSize setPageSize = PdfSharp.PageSize.A4;
                 PdfSharp.Drawing.XRect pageNoPosition = new PdfSharp.Drawing.XRect(250, 810, 250, 220);
-                PdfSharp.Drawing.XFont fontFooter = new PdfSharp.Drawing.XFont("Verdana", 8.0, PdfSharp.Drawing.XFontStyle.Regular);
+                PdfSharp.Drawing.XFont fontFooter = new PdfSharp.Drawing.XFont("Verdana", 8.0, PdfSharp.Drawing.XFontStyleEx.Regular);
                 PdfSharp.Drawing.XStringFormat stylePageFooter = new PdfSharp.Drawing.XStringFormat();
 
                 // The report is A4 landscape with 50-point top and bottom margins. These leave

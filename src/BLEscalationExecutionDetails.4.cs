@@ -4,7 +4,7 @@ using PI.Escalation.Model;
 using PI.Entity;
 using CH.Business;
 using CH.Data;
-using SHLOK.Utilities;
+using WELMERIA.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Linq;

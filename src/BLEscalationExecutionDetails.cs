@@ -283,7 +283,7 @@ namespace PI.EscalationBusiness
                     {
                         ProductID = item.Field<int>("ProductId"),
                         ClientId = item.Field<int>("ClientId"),
-                        EscaltionWorkflowDetailID = item.Field<long>("ID_PI_EscalationWorkFlow")
+                        EscaltionWorkflowDetailID = item.Field<long>("ID_PI_EscalationWorkFlowDetails")
                     }).FirstOrDefault();
 
                     List<EscalationWorkFlowDetail> excalationUserGroup = new List<EscalationWorkFlowDetail>();
@@ -396,7 +396,7 @@ namespace PI.EscalationBusiness
                         NotificationFor = item.Field<string>("NotificationFor"),
                         ClientId = item.Field<int>("ClientId"),
                         IsRecurrent = item.Field<Nullable<bool>>("IsRecurrent"),
-                        EscaltionWorkflowDetailID = item.Field<long>("ID_PI_EscalationWorkFlow")
+                        EscaltionWorkflowDetailID = item.Field<long>("ID_PI_EscalationWorkFlowDetails")
                     }).ToList();
 
                 List<EscalationWorkFlowDetail> excalationUserGroup = new List<EscalationWorkFlowDetail>();

@@ -8,12 +8,9 @@ using WELMERIA.Utilities;
 using CH.Business;
 using PI.Entity;
 using System.ServiceModel.Web;
-using CommunicationHub.Model;
-using CommunicationHub.ADOConnection;
 using System.Data.SqlClient;
 using System.Web;
 using System.Web.Configuration;
-using HtmlRenderer;
 using PdfSharp;
 using PdfSharp.Pdf;
 
