@@ -18,7 +18,7 @@ su postgres -c "psql -qtAc \"SELECT 1 FROM pg_roles WHERE rolname = 'pidev'\"" |
     || su postgres -c "psql -qc \"CREATE ROLE pidev LOGIN PASSWORD 'pidev'\""
 su postgres -c "psql -qtAc \"SELECT 1 FROM pg_database WHERE datname = 'pidev'\"" | grep -q 1 \
     || su postgres -c "psql -qc 'CREATE DATABASE pidev OWNER pidev'"
-PGPASSWORD=pidev psql -q -h 127.0.0.1 -U pidev -d pidev -v ON_ERROR_STOP=1 -f db/pidev.sql 2>&1 | grep -v NOTICE || true
+PGPASSWORD=pidev PGOPTIONS='-c client_min_messages=warning' psql -q -h 127.0.0.1 -U pidev -d pidev -v ON_ERROR_STOP=1 -f db/pidev.sql
 
 case "${1:-test}" in
     test)

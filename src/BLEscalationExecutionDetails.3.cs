@@ -630,9 +630,9 @@ namespace PI.EscalationBusiness
                             }
                             if (escalationAudience.RecipientType == "CC")
                             {
-                                // Only the CC lookup receives the execution's e-mail ID. The TO
-                                // lookup passes an empty string.
-                                CCUser = GetUserDetails(escalationAudience.Recipient, escalationAudience.UserGroupIDs, escalationExecutionDetail.AllocatorID, escalationExecutionDetail.ResponsibleID, escalationExecutionDetail.ID_TM_Task, null, null, escalationExecutionDetail.EmailId, 0, 0);
+                                // Only the CC lookup receives the step's configured e-mail ID. The
+                                // TO lookup passes an empty string.
+                                CCUser = GetUserDetails(escalationAudience.Recipient, escalationAudience.UserGroupIDs, escalationExecutionDetail.AllocatorID, escalationExecutionDetail.ResponsibleID, escalationExecutionDetail.ID_TM_Task, null, null, escalationWorkFlowDetail.EmailId, 0, 0);
 
                             }
                         }
