@@ -23,8 +23,12 @@ PGPASSWORD=pidev PGOPTIONS='-c client_min_messages=warning' psql -q -h 127.0.0.1
 case "${1:-test}" in
     test)
         dotnet build tests/PI.EscalationBusiness.Tests.csproj -nologo -v q
-        runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
-        mono "$runner" tests/bin/Debug/net48/PI.EscalationBusiness.Tests.dll -noshadow -parallel none
+        # The tests run in the runner's own AppDomain with their config as the process config, as in
+        # a real host: in a second AppDomain Mono's System.Web swaps the config system when used.
+        out=tests/bin/Debug/net48
+        cp ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.* "$out"/
+        cp "$out"/PI.EscalationBusiness.Tests.dll.config "$out"/xunit.console.exe.config
+        mono "$out"/xunit.console.exe "$out"/PI.EscalationBusiness.Tests.dll -appdomains denied -parallel none
         ;;
     example)
         dotnet build example/Example.csproj -nologo -v q

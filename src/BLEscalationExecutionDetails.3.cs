@@ -466,7 +466,8 @@ namespace PI.EscalationBusiness
 
                 PdfGenerateConfig config = new PdfGenerateConfig();
                 PdfSharp.PageSize setPageSize = PdfSharp.PageSize.A4;
-                PdfSharp.Drawing.XRect pageNoPosition = new PdfSharp.Drawing.XRect(250, 810, 250, 220);
+                // The footer sits in the 50-point bottom margin of the 595-point-high landscape page.
+                PdfSharp.Drawing.XRect pageNoPosition = new PdfSharp.Drawing.XRect(250, 560, 250, 220);
                 PdfSharp.Drawing.XFont fontFooter = new PdfSharp.Drawing.XFont("Verdana", 8.0, PdfSharp.Drawing.XFontStyleEx.Regular);
                 PdfSharp.Drawing.XStringFormat stylePageFooter = new PdfSharp.Drawing.XStringFormat();
 
