@@ -127,6 +127,7 @@ namespace PI.EscalationBusiness.Tests
             Assert.True((bool)row["IsActive"]);
             Assert.Equal(task, row["ID_TM_Task"]);
             Assert.Equal(DateTime.Today.AddHours(8.5), row["AlertDate"]);
+            Assert.False((bool)Row("PI_EscalationExecution", id)["IsActive"]);
         }
 
         [Fact]

@@ -81,7 +81,8 @@ namespace PI.Escalation.Data
         }
 
         /// <summary>
-        /// Inserts the entry when its ID is 0, else updates it; returns its ID.
+        /// Updates the entry, or, when its ID is 0, inserts it as the next occurrence and retires
+        /// the due occurrence of the same subject and step that it replaces; returns its ID.
         /// </summary>
         public long UpdateEscalationExecution(EscalationExecution execution)
         {
@@ -89,7 +90,10 @@ namespace PI.Escalation.Data
                 ? @"UPDATE ""PI_EscalationExecution"" SET ""ID_PI_EscalationWorkFlowDetails"" = @step, ""AlertDate"" = @alert, ""ActionDate"" = @action, ""IsRecurrent"" = @recurrent,
                     ""NotificationTime"" = @time, ""MAIL_ID_tblMail"" = @mail, ""IsUpdate"" = @isUpdate, ""IsActive"" = @active, ""ModifiedDate"" = @modified,
                     ""CreationDate"" = coalesce(@created, ""CreationDate"") WHERE ""ID"" = @id RETURNING ""ID"""
-                : @"INSERT INTO ""PI_EscalationExecution"" (""ID_PI_EscalationWorkFlow"", ""ID_PI_EscalationWorkFlowDetails"", ""ID_TM_Task"", ""ProjectID_CH_tblProjectBasics"",
+                : @"UPDATE ""PI_EscalationExecution"" SET ""IsActive"" = false, ""ModifiedDate"" = @modified WHERE ""IsActive"" AND ""AlertDate"" <= @modified
+                    AND ""ID_PI_EscalationWorkFlow"" = @workflow AND ""ID_PI_EscalationWorkFlowDetails"" IS NOT DISTINCT FROM @step AND ""ID_TM_Task"" IS NOT DISTINCT FROM @task
+                    AND ""ProjectID_CH_tblProjectBasics"" IS NOT DISTINCT FROM @project AND ""ID_PI_Documents"" IS NOT DISTINCT FROM @document;
+                    INSERT INTO ""PI_EscalationExecution"" (""ID_PI_EscalationWorkFlow"", ""ID_PI_EscalationWorkFlowDetails"", ""ID_TM_Task"", ""ProjectID_CH_tblProjectBasics"",
                     ""ID_PI_Documents"", ""AlertDate"", ""ActionDate"", ""IsRecurrent"", ""NotificationTime"", ""MAIL_ID_tblMail"", ""IsUpdate"", ""IsActive"", ""ModifiedDate"", ""CreationDate"")
                     VALUES (@workflow, @step, @task, @project, @document, @alert, @action, @recurrent, @time, @mail, @isUpdate, @active, @modified, coalesce(@created, @modified))
                     RETURNING ""ID""";
