@@ -60,8 +60,7 @@ namespace CH.Business
         {
             using (pidevEntities db = new pidevEntities())
             {
-                return db.PI_EmailTemplates.Where(a => a.ID == templateId)
-                    .Select(a => new PI_EmailTemplate { ID = a.ID, MAIL_SUBJECT = a.MAIL_SUBJECT, MAIL_MESSAGE = a.MAIL_MESSAGE }).FirstOrDefault();
+                return db.PI_EmailTemplates.FirstOrDefault(a => a.ID == templateId);
             }
         }
 
