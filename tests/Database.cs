@@ -1,4 +1,5 @@
 using System.Data;
+using System.Linq;
 using PI.Data;
 using Xunit;
 
@@ -17,6 +18,16 @@ namespace PI.EscalationBusiness.Tests
         {
             Db.Run(@"DO $$ BEGIN EXECUTE (SELECT 'TRUNCATE ' || string_agg(format('%I', tablename), ', ') || ' RESTART IDENTITY CASCADE'
                 FROM pg_tables WHERE schemaname = 'public' AND tablename <> 'PI_StatusInformation'); END $$");
+        }
+
+        protected static DataRow Execution(long id)
+        {
+            return Db.Rows(@"SELECT * FROM ""PI_EscalationExecution"" WHERE ""ID"" = @id", "id", id).Rows[0];
+        }
+
+        protected static DataRow[] Mails()
+        {
+            return Db.Rows(@"SELECT * FROM ""tblMail"" ORDER BY ""ID""").Rows.Cast<DataRow>().ToArray();
         }
     }
 

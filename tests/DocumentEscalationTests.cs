@@ -29,11 +29,6 @@ namespace PI.EscalationBusiness.Tests
                 VALUES (@w, @s, @d, @a)", "w", workFlow, "s", step, "d", Document, "a", DateTime.Now.AddMinutes(-1));
         }
 
-        DataRow[] Mails()
-        {
-            return Db.Rows(@"SELECT * FROM ""tblMail"" ORDER BY ""ID""").Rows.Cast<DataRow>().ToArray();
-        }
-
         [Fact]
         public void RunMailsEachRecipientTheDocumentAndMovesToTheNextStep()
         {
@@ -49,7 +44,7 @@ namespace PI.EscalationBusiness.Tests
             Assert.StartsWith("Dear Gina, Fire permit (permit.pdf) is valid until 12/31/2026", (string)mails[0]["Body"]);
             Assert.StartsWith("Dear Quinn,", (string)mails[2]["Body"]);
             Assert.All(mails, m => Assert.Equal(7, m["ClientID"]));
-            DataRow row = Db.Rows(@"SELECT * FROM ""PI_EscalationExecution"" WHERE ""ID"" = @id", "id", entry).Rows[0];
+            DataRow row = Execution(entry);
             Assert.Equal(next, row["ID_PI_EscalationWorkFlowDetails"]);
             Assert.Equal(mails[2]["ID"], row["MAIL_ID_tblMail"]);
             Assert.Equal(DBNull.Value, row["ActionDate"]);
@@ -67,7 +62,7 @@ namespace PI.EscalationBusiness.Tests
             DataRow[] mails = Mails();
             Assert.Equal(new object[] { "gina@example.com", "ext@partner.com" }, mails.Select(m => m["MailTo"]));
             Assert.StartsWith("Dear Sir/Madam, Roof survey (roof.pdf)", (string)mails[1]["Body"]);
-            DataRow row = Db.Rows(@"SELECT * FROM ""PI_EscalationExecution"" WHERE ""ID"" = @id", "id", entry).Rows[0];
+            DataRow row = Execution(entry);
             Assert.Equal(0L, row["ID_PI_EscalationWorkFlowDetails"]);
             Assert.Equal(DBNull.Value, row["AlertDate"]);
             Assert.Empty(run.GetAllEscalationExecution());

@@ -47,11 +47,6 @@ namespace PI.EscalationBusiness.Tests
                 ""IsRecurrent"") VALUES (@w, @s, 100, @a, @r)", "w", workFlow, "s", step, "a", DateTime.Now.AddMinutes(-1), "r", recurrent);
         }
 
-        DataRow Row(long id)
-        {
-            return Db.Rows(@"SELECT * FROM ""PI_EscalationExecution"" WHERE ""ID"" = @id", "id", id).Rows[0];
-        }
-
         [Fact]
         public void RunMailsTheSupervisorAndTheStepAddressAndRecordsTheMail()
         {
@@ -60,15 +55,15 @@ namespace PI.EscalationBusiness.Tests
 
             run.ExecuteEscalationData();
 
-            DataRow mail = Db.Rows(@"SELECT * FROM ""tblMail""").Rows.Cast<DataRow>().Single();
+            DataRow mail = Mails().Single();
             Assert.Equal("vic@example.com", mail["MailTo"]);
             Assert.Equal("esc@example.com", mail["MailCC"]);
             Assert.Equal("Inspection P-1 overdue", mail["Subject"]);
             Assert.Equal("Inspection Fire safety of project P-1 - Plant was assigned on 05/12/2026 and is not completed. Open it: http://localhost/pi/Login?UniqueId="
                 + Audit + " (North site, Audit)", mail["Body"]);
-            Assert.Equal(0, Row(entry)["ExecutionStatus"]);
-            Assert.Equal(mail["ID"], Row(entry)["MAIL_ID_tblMail"]);
-            Assert.False((bool)Row(entry)["IsActive"]);
+            Assert.Equal(0, Execution(entry)["ExecutionStatus"]);
+            Assert.Equal(mail["ID"], Execution(entry)["MAIL_ID_tblMail"]);
+            Assert.False((bool)Execution(entry)["IsActive"]);
         }
 
         [Fact]
@@ -87,7 +82,7 @@ namespace PI.EscalationBusiness.Tests
             Assert.Equal(new object[] { 31L, 9, 77L, "INS", "INSCRE" }, new[] { "BusinessVerticalId", "AgendamentorId", "ID_PI_BPMDefinitionActivites", "NotificationCode", "Type" }
                 .Select(c => pushes[0][c]));
             Assert.Equal(0L, Db.Value(@"SELECT count(*) FROM ""tblMail"""));
-            Assert.Equal(0, Row(entry)["ExecutionStatus"]);
+            Assert.Equal(0, Execution(entry)["ExecutionStatus"]);
         }
 
         [Fact]
@@ -100,7 +95,7 @@ namespace PI.EscalationBusiness.Tests
             run.ExecuteEscalationData();
 
             Assert.Equal(0L, Db.Value(@"SELECT count(*) FROM ""tblMail"""));
-            Assert.Equal(1, Row(entry)["ExecutionStatus"]);
+            Assert.Equal(1, Execution(entry)["ExecutionStatus"]);
         }
 
         [Fact]
@@ -113,7 +108,7 @@ namespace PI.EscalationBusiness.Tests
 
             Assert.True(run.ExecuteEscalationData());
 
-            DataRow mail = Db.Rows(@"SELECT * FROM ""tblMail""").Rows.Cast<DataRow>().Single();
+            DataRow mail = Mails().Single();
             Assert.Equal(new object[] { "gus@example.com", "cleo@example.com", "Reminder P-1" }, new[] { mail["MailTo"], mail["MailCC"], mail["Subject"] });
             Assert.Equal("Inspection Fire safety of project P-1 - Plant is still pending: 1 open assignment(s).", mail["Body"]);
             DataRow next = Db.Rows(@"SELECT * FROM ""PI_EscalationExecution"" WHERE ""ID"" <> @id", "id", entry).Rows[0];
@@ -130,7 +125,7 @@ namespace PI.EscalationBusiness.Tests
 
             Assert.False(run.ExecuteEscalationData());
 
-            Assert.False((bool)Row(entry)["IsActive"]);
+            Assert.False((bool)Execution(entry)["IsActive"]);
             Assert.Equal(0L, Db.Value(@"SELECT count(*) FROM ""tblMail"""));
         }
 

@@ -41,11 +41,6 @@ namespace PI.EscalationBusiness.Tests
             return text;
         }
 
-        DataRow[] Mails()
-        {
-            return Db.Rows(@"SELECT * FROM ""tblMail"" ORDER BY ""ID""").Rows.Cast<DataRow>().ToArray();
-        }
-
         [Fact]
         public void RunMailsSharedAndRemainingEntitiesAsPdfReports()
         {

@@ -40,11 +40,6 @@ namespace PI.EscalationBusiness.Tests
                 VALUES (@w, @s, @t, @a, false)", "w", workFlow, "s", step, "t", task, "a", alertDate);
         }
 
-        DataRow Row(string table, long id)
-        {
-            return Db.Rows("SELECT * FROM \"" + table + "\" WHERE \"ID\" = @id", "id", id).Rows[0];
-        }
-
         [Fact]
         public void RunMailsAndPushesTheDueTaskEscalationAndSchedulesIt()
         {
@@ -53,7 +48,7 @@ namespace PI.EscalationBusiness.Tests
 
             Assert.True(run.ExecuteEscalationData());
 
-            DataRow mail = Db.Rows(@"SELECT * FROM ""tblMail""").Rows.Cast<DataRow>().Single();
+            DataRow mail = Mails().Single();
             Assert.Equal("gina@example.com,alan@example.com", mail["MailTo"]);
             Assert.Equal("carl@example.com,rita@example.com,boss@example.com", mail["MailCC"]);
             Assert.Equal("Escalation: Fix leak", mail["Subject"]);
@@ -63,11 +58,11 @@ namespace PI.EscalationBusiness.Tests
             Assert.Equal("Fix leak overdue", pushes[0]["Subject"]);
             Assert.Equal("Plant: task of Alan", pushes[0]["Message"]);
             Assert.Equal(31L, pushes[0]["BusinessVerticalId"]);
-            DataRow entry = Row("PI_EscalationExecution", due);
+            DataRow entry = Execution(due);
             Assert.False((bool)entry["IsActive"]);
             Assert.Equal(DateTime.Today.AddHours(11.5), entry["AlertDate"]);
-            Assert.True((bool)Row("PI_EscalationExecution", later)["IsActive"]);
-            Assert.Equal(DBNull.Value, Row("PI_EscalationExecution", later)["ActionDate"]);
+            Assert.True((bool)Execution(later)["IsActive"]);
+            Assert.Equal(DBNull.Value, Execution(later)["ActionDate"]);
         }
 
         [Fact]
@@ -79,8 +74,8 @@ namespace PI.EscalationBusiness.Tests
             Assert.False(run.ExecuteEscalationData());
 
             Assert.Equal(0L, Db.Value(@"SELECT count(*) FROM ""tblMail"""));
-            Assert.True((bool)Row("PI_EscalationExecution", due)["IsActive"]);
-            Assert.Equal(DBNull.Value, Row("PI_EscalationExecution", due)["ActionDate"]);
+            Assert.True((bool)Execution(due)["IsActive"]);
+            Assert.Equal(DBNull.Value, Execution(due)["ActionDate"]);
         }
 
         [Theory]
@@ -94,7 +89,7 @@ namespace PI.EscalationBusiness.Tests
 
             Assert.Equal(id, run.UpdateEscalationExecutionInfo(entry));
 
-            DataRow row = Row("PI_EscalationExecution", id);
+            DataRow row = Execution(id);
             Assert.Equal(DateTime.Today.AddHours(expectedHour), row["AlertDate"]);
             Assert.Equal(TimeSpan.FromHours(expectedHour), row["NotificationTime"]);
             Assert.False((bool)row["IsActive"]);
@@ -110,7 +105,7 @@ namespace PI.EscalationBusiness.Tests
 
             run.UpdateEscalationExecutionInfo(entry);
 
-            Assert.Equal(DateTime.Today.AddDays(1), ((DateTime)Row("PI_EscalationExecution", id)["AlertDate"]).Date);
+            Assert.Equal(DateTime.Today.AddDays(1), ((DateTime)Execution(id)["AlertDate"]).Date);
         }
 
         [Fact]
@@ -123,11 +118,11 @@ namespace PI.EscalationBusiness.Tests
             long next = run.UpdateEscalationExecutionInfo(entry);
 
             Assert.NotEqual(id, next);
-            DataRow row = Row("PI_EscalationExecution", next);
+            DataRow row = Execution(next);
             Assert.True((bool)row["IsActive"]);
             Assert.Equal(task, row["ID_TM_Task"]);
             Assert.Equal(DateTime.Today.AddHours(8.5), row["AlertDate"]);
-            Assert.False((bool)Row("PI_EscalationExecution", id)["IsActive"]);
+            Assert.False((bool)Execution(id)["IsActive"]);
         }
 
         [Fact]
@@ -138,9 +133,9 @@ namespace PI.EscalationBusiness.Tests
             var entry = new EscalationExecution { ID = id, ID_PI_EscalationWorkFlow = workFlow, ID_PI_EscalationWorkFlowDetails = step };
 
             run.UpdateEscalationExecution(entry);
-            DataRow moved = Row("PI_EscalationExecution", id);
+            DataRow moved = Execution(id);
             run.UpdateEscalationExecution(entry);
-            DataRow closed = Row("PI_EscalationExecution", id);
+            DataRow closed = Execution(id);
 
             Assert.Equal(last, moved["ID_PI_EscalationWorkFlowDetails"]);
             Assert.InRange((DateTime)moved["AlertDate"], DateTime.Now.AddMinutes(-1), DateTime.Now);
