@@ -30,10 +30,13 @@ namespace PI.EscalationBusiness.Tests
         }
 
         [Fact]
-        public void RunMailsEachRecipientTheDocumentAndMovesToTheNextStep()
+        public void RunMailsEachRecipientTheDocumentThenTheNextStepsRecipientsAndCloses()
         {
-            long next = Db.Id(@"INSERT INTO ""PI_EscalationWorkFlowDetails"" (""ID_PI_EscalationWorkFlow"") VALUES (@w)", "w", workFlow);
-            Db.Run(@"INSERT INTO ""PI_Documents"" VALUES (@d, @w, 'Permit', 'Fire permit', 'permit.pdf', '2026-12-31', null, 1)", "d", Document, "w", workFlow);
+            Db.Run(@"INSERT INTO ""CH_tblEmployeeBasics"" VALUES (6, 'hank@example.com', 'Hank'); INSERT INTO ""PI_EmployeeUserGroups"" VALUES (20, 6)");
+            long next = Db.Id(@"INSERT INTO ""PI_EscalationWorkFlowDetails"" (""ID_PI_EscalationWorkFlow"", ""Recipient"", ""ID_PI_UserGroup"", ""ID_PI_EmailTemplates"")
+                VALUES (@w, 'Allocator', 20, 4)", "w", workFlow);
+            Db.Run(@"INSERT INTO ""PI_EscalationNotificationType"" (""ID_PI_EscalationWorkFlowDetails"", ""NotificationType"") VALUES (@s, 'EML');
+                INSERT INTO ""PI_Documents"" VALUES (@d, @w, 'Permit', 'Fire permit', 'permit.pdf', '2026-12-31', null, 1)", "s", next, "d", Document, "w", workFlow);
             long entry = Entry();
 
             Assert.True(run.ExecuteEscalationData());
@@ -48,6 +51,13 @@ namespace PI.EscalationBusiness.Tests
             Assert.Equal(next, row["ID_PI_EscalationWorkFlowDetails"]);
             Assert.Equal(mails[2]["ID"], row["MAIL_ID_tblMail"]);
             Assert.Equal(DBNull.Value, row["ActionDate"]);
+
+            Assert.True(run.ExecuteEscalationData());
+
+            Assert.Equal(new object[] { "hank@example.com", "alan@example.com" }, Mails().Skip(3).Select(m => m["MailTo"]));
+            row = Execution(entry);
+            Assert.Equal(0L, row["ID_PI_EscalationWorkFlowDetails"]);
+            Assert.Equal(DBNull.Value, row["AlertDate"]);
         }
 
         [Fact]

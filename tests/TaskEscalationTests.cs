@@ -134,6 +134,7 @@ namespace PI.EscalationBusiness.Tests
 
             run.UpdateEscalationExecution(entry);
             DataRow moved = Execution(id);
+            Assert.Equal(id, run.GetAllEscalationExecution().Single().ID);
             run.UpdateEscalationExecution(entry);
             DataRow closed = Execution(id);
 

@@ -81,14 +81,15 @@ namespace PI.Escalation.Data
         }
 
         /// <summary>
-        /// Updates the entry, or, when its ID is 0, inserts it as the next occurrence and retires
-        /// the due occurrence of the same subject and step that it replaces; returns its ID.
+        /// Updates the entry (keeping its stored IsActive when none is given), or, when its ID is 0,
+        /// inserts it as the next occurrence and retires the due occurrence of the same subject and
+        /// step that it replaces; returns its ID.
         /// </summary>
         public long UpdateEscalationExecution(EscalationExecution execution)
         {
             string sql = execution.ID > 0
                 ? @"UPDATE ""PI_EscalationExecution"" SET ""ID_PI_EscalationWorkFlowDetails"" = @step, ""AlertDate"" = @alert, ""ActionDate"" = @action, ""IsRecurrent"" = @recurrent,
-                    ""NotificationTime"" = @time, ""MAIL_ID_tblMail"" = @mail, ""IsUpdate"" = @isUpdate, ""IsActive"" = @active, ""ModifiedDate"" = @modified,
+                    ""NotificationTime"" = @time, ""MAIL_ID_tblMail"" = @mail, ""IsUpdate"" = @isUpdate, ""IsActive"" = coalesce(@active, ""IsActive""), ""ModifiedDate"" = @modified,
                     ""CreationDate"" = coalesce(@created, ""CreationDate"") WHERE ""ID"" = @id RETURNING ""ID"""
                 : @"UPDATE ""PI_EscalationExecution"" SET ""IsActive"" = false, ""ModifiedDate"" = @modified WHERE ""IsActive"" AND ""AlertDate"" <= @modified
                     AND ""ID_PI_EscalationWorkFlow"" = @workflow AND ""ID_PI_EscalationWorkFlowDetails"" IS NOT DISTINCT FROM @step AND ""ID_TM_Task"" IS NOT DISTINCT FROM @task

@@ -53,7 +53,7 @@ namespace PI.Escalation.Model
         public TimeSpan? NotificationTime { get; set; }
         public long? MAIL_ID_tblMail { get; set; }
         public bool IsUpdate { get; set; }
-        public bool IsActive { get; set; }
+        public bool? IsActive { get; set; }
         public DateTime? CreationDate { get; set; }
         public DateTime? ModifiedDate { get; set; }
     }
