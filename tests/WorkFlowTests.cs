@@ -65,7 +65,8 @@ namespace PI.EscalationBusiness.Tests
         public void SaveInsertsAndUpdatesKeepingCreator()
         {
             long id = workFlows.Save(new EscalationWorkFlow { Name = "New", Description = "d", IsNonConformity = true, IsObservation = false, CreatorUserId = 3,
-                CreationDate = new DateTime(2026, 2, 1), ModifierUserId = 3, ModifiedDate = new DateTime(2026, 2, 1) });
+                CreationDate = new DateTime(2026, 2, 1), ModifierUserId = 3, ModifiedDate = new DateTime(2026, 2, 1), ClientID_CH_tblClientBasic = 7 });
+            Assert.Equal(id, Assert.Single(workFlows.GetAllEscalationWorkFlow(7)).ID);
 
             long updated = workFlows.Save(new EscalationWorkFlow { ID = id, Name = "Renamed", Description = "d2", IsNonConformity = false, IsObservation = true,
                 CreatorUserId = 9, CreationDate = new DateTime(2030, 1, 1), ModifierUserId = 4, ModifiedDate = new DateTime(2026, 3, 1) });
@@ -76,6 +77,7 @@ namespace PI.EscalationBusiness.Tests
             Assert.Equal(3, row["CreatorUserId"]);
             Assert.Equal(new DateTime(2026, 2, 1), row["CreationDate"]);
             Assert.Equal(4, row["ModifierUserId"]);
+            Assert.Equal(7, row["ClientID_CH_tblClientBasic"]);
         }
 
         [Fact]

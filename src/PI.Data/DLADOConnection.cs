@@ -92,11 +92,11 @@ namespace PI.Data
             string sql = workFlow.ID > 0
                 ? @"UPDATE ""PI_EscalationWorkFlow"" SET ""Name"" = @name, ""Description"" = @description, ""IsNonConformity"" = @nc, ""IsObservation"" = @observation,
                     ""CreatorUserId"" = @creator, ""CreationDate"" = @created, ""ModifierUserId"" = @modifier, ""ModifiedDate"" = @modified WHERE ""ID"" = @id RETURNING ""ID"""
-                : @"INSERT INTO ""PI_EscalationWorkFlow"" (""Name"", ""Description"", ""IsNonConformity"", ""IsObservation"", ""CreatorUserId"", ""CreationDate"", ""ModifierUserId"", ""ModifiedDate"")
-                    VALUES (@name, @description, @nc, @observation, @creator, @created, @modifier, @modified) RETURNING ""ID""";
+                : @"INSERT INTO ""PI_EscalationWorkFlow"" (""Name"", ""Description"", ""IsNonConformity"", ""IsObservation"", ""CreatorUserId"", ""CreationDate"", ""ModifierUserId"", ""ModifiedDate"",
+                    ""ClientID_CH_tblClientBasic"") VALUES (@name, @description, @nc, @observation, @creator, @created, @modifier, @modified, @client) RETURNING ""ID""";
             return (long)Scalar(sql, "id", workFlow.ID, "name", workFlow.Name, "description", workFlow.Description, "nc", workFlow.IsNonConformity,
                 "observation", workFlow.IsObservation, "creator", workFlow.CreatorUserId, "created", workFlow.CreationDate, "modifier", workFlow.ModifierUserId,
-                "modified", workFlow.ModifiedDate);
+                "modified", workFlow.ModifiedDate, "client", workFlow.ClientID_CH_tblClientBasic);
         }
 
         public int DeleteEscalationWorkFlow(long escalationWorkflowID)

@@ -13,6 +13,7 @@ namespace PI.Entity
         public DateTime? CreationDate { get; set; }
         public int? ModifierUserId { get; set; }
         public DateTime? ModifiedDate { get; set; }
+        public int? ClientID_CH_tblClientBasic { get; set; }
     }
 
     /// <summary>
