@@ -146,8 +146,8 @@ namespace PI.EscalationBusiness
 
         }
         /// <summary>
-        /// The existing creation data is looked up by the notification type's ID, using the
-        /// workflow detail lookup.
+        /// An ID above 0 means an update. The creation date and creator are kept from the stored
+        /// notification type.
         /// </summary>
         public long NotificationTypeSave(PI.Entity.EscalationNotificationType objEscalationNotificationType)
         {
@@ -161,9 +161,9 @@ namespace PI.EscalationBusiness
 
                 if (objEscalationNotificationType.ID > 0)
                 {
-                    var existingWorkflow = blWorkFlowDetail.GetEscalationWorkflowDetailsById(objEscalationNotificationType.ID);
-                    objEscalationNotificationType.CreationDate = existingWorkflow.CreationDate;
-                    objEscalationNotificationType.CreatorUserId = existingWorkflow.CreatorUserId;
+                    DataRow existingWorkflow = loData.GetEscalationNotificationTypeById(objEscalationNotificationType.ID).Rows[0];
+                    objEscalationNotificationType.CreationDate = existingWorkflow.Field<DateTime?>("CreationDate");
+                    objEscalationNotificationType.CreatorUserId = existingWorkflow.Field<int?>("CreatorUserId");
                 }
 
                 return loData.SaveEscalationWorkFlowNotificationDetails(objEscalationNotificationType);

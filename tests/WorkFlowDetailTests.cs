@@ -57,6 +57,20 @@ namespace PI.EscalationBusiness.Tests
         }
 
         [Fact]
+        public void UpdatingANotificationTypeKeepsItsOwnCreator()
+        {
+            long id = details.Save(Step("First"));
+            details.NotificationTypeSave(new EscalationNotificationType { ID_PI_EscalationWorkFlowDetails = id, NotificationType = "EML" });
+            long psh = details.NotificationTypeSave(new EscalationNotificationType { ID_PI_EscalationWorkFlowDetails = id, NotificationType = "PSH", CreatorUserId = 6,
+                CreationDate = new DateTime(2026, 3, 1) });
+
+            Assert.Equal(psh, details.NotificationTypeSave(new EscalationNotificationType { ID = psh, ID_PI_EscalationWorkFlowDetails = id, NotificationType = "PSH",
+                ID_PI_EmailTemplates = 14, CreatorUserId = 9, CreationDate = new DateTime(2030, 1, 1) }));
+            DataRow row = Db.Rows(@"SELECT * FROM ""PI_EscalationNotificationType"" WHERE ""ID"" = @id", "id", psh).Rows[0];
+            Assert.Equal(new object[] { 14L, 6, new DateTime(2026, 3, 1) }, new[] { row["ID_PI_EmailTemplates"], row["CreatorUserId"], row["CreationDate"] });
+        }
+
+        [Fact]
         public void AllStepsOfAWorkflowAreListed()
         {
             details.Save(Step("First"));

@@ -126,6 +126,11 @@ namespace PI.Data
             return Execute(@"DELETE FROM ""PI_EscalationWorkFlowDetails"" WHERE ""ID"" = @id", "id", escalationWorkFlowDetailId);
         }
 
+        public DataTable GetEscalationNotificationTypeById(long notificationTypeId)
+        {
+            return Query(@"SELECT ""CreatorUserId"", ""CreationDate"" FROM ""PI_EscalationNotificationType"" WHERE ""ID"" = @id", "id", notificationTypeId);
+        }
+
         public long SaveEscalationWorkFlowNotificationDetails(EscalationNotificationType notificationType)
         {
             string sql = notificationType.ID > 0
