@@ -93,7 +93,7 @@ namespace PI.EscalationBusiness
                                               where a.Type == "T" && a.ProjectId_CH_tblProjectBasics == ProjectId && a.IsDeleted == false && a.ID == BPMActivityID
                                               select b).Distinct().ToList();
 
-                            lstBPM = _dbContext.PI_BPMActivitiesExecution.Where(a => a.ProjectId_CH_tblProjectBasics == ProjectId && a.Type == "T" && a.IsDeleted == false && a.Active == true && a.ID == BPMActivityID).ToList();
+                            lstBPM = _dbContext.PI_BPMActivitiesExecution.Where(a => a.ProjectId_CH_tblProjectBasics == ProjectId && a.Type == "T" && a.IsDeleted == false && a.Active == true && a.ID == BPMActivityID && a.EmployeeId_CH_tblEmployeeBasics != null).ToList();
 
                             lstBPMS = _dbContext.PI_BPMActivitiesExecution.Where(a => a.ProjectId_CH_tblProjectBasics == ProjectId && a.Type == "T" && a.IsDeleted == false && a.Active == true).ToList();
 
@@ -105,9 +105,8 @@ namespace PI.EscalationBusiness
                                               where a.Type == "T" && a.ProjectId_CH_tblProjectBasics == ProjectId && a.IsDeleted == false
                                               select b).Distinct().ToList();
 
-                            // In the project-wide branch, rows without an employee are dropped.
-                            // The push loops below read EmployeeId_CH_tblEmployeeBasics.Value on
-                            // these rows.
+                            // In both branches, rows without an employee are dropped. The push
+                            // loops below read EmployeeId_CH_tblEmployeeBasics.Value on these rows.
                             lstBPM = _dbContext.PI_BPMActivitiesExecution.Where(a => a.ProjectId_CH_tblProjectBasics == ProjectId && a.Type == "T" && a.IsDeleted == false && a.Active == true && a.EmployeeId_CH_tblEmployeeBasics != null).ToList();
 
                             // lstBPMS is only used through lstBPMS[0], which supplies the
@@ -120,7 +119,7 @@ namespace PI.EscalationBusiness
 
                     long EscId = escalationExecution.ID_PI_EscalationWorkFlow;
                     // Each workflow detail row names one recipient kind and says whether it goes
-                    // to TO or CC. The rows are handled in list order, and later rows can change
+                    // to TO or CC. The rows are handled in list order, and later rows add to
                     // what earlier rows put in To and CC.
                     List<EscalationWorkFlowDetail> lstwork = GetEscalationWorkFlowDetailInspection(EscId, escalationExecution.ID_PI_EscalationWorkFlowDetails.Value);
                     for (int i = 0; i < lstwork.Count; i++)
@@ -144,13 +143,13 @@ namespace PI.EscalationBusiness
                                 if (lstwork[i].Recipient == Recipient.User.ToString())
                                 {
                                     // The creator's address is added to UserMail with a leading
-                                    // comma only when both To and CC are already non-empty.
-                                    // UserMail is then appended to To or CC as it stands.
-                                    if (To == "")
+                                    // comma when the field it goes to, To or CC, is already
+                                    // non-empty. UserMail is then appended to that field.
+                                    if (lstwork[i].RecipientType == "TO" && To == "")
                                     {
                                         UserMail += _dbContext.CH_tblEmployeeBasics.Where(a => a.EmployeeId == creatorUSerID).Select(a => a.EmailId).FirstOrDefault();
                                     }
-                                    else if (CC == "")
+                                    else if (lstwork[i].RecipientType == "CC" && CC == "")
                                     {
                                         UserMail += _dbContext.CH_tblEmployeeBasics.Where(a => a.EmployeeId == creatorUSerID).Select(a => a.EmailId).FirstOrDefault();
                                     }
@@ -183,12 +182,11 @@ namespace PI.EscalationBusiness
                                             {
                                                 EmployeeMail = _db.CH_tblEmployeeBasics.Where(a => a.EmployeeId == EmployeeId).Select(a => a.EmailId).FirstOrDefault();
                                             }
-                                            // For b == 0 the first staff address replaces To or CC
-                                            // rather than adding to it. Each Manager, Supervisor
-                                            // or user-group row therefore starts that field over.
+                                            // Each staff address is added to To or CC after what
+                                            // earlier rows and recipient kinds put there.
                                             if (lstwork[i].RecipientType == "TO")
                                             {
-                                                if (b == 0)
+                                                if (To == "")
                                                 {
                                                     To = EmployeeMail;
                                                 }
@@ -199,7 +197,7 @@ namespace PI.EscalationBusiness
                                             }
                                             else if (lstwork[i].RecipientType == "CC")
                                             {
-                                                if (b == 0)
+                                                if (CC == "")
                                                 {
                                                     CC = EmployeeMail;
                                                 }
@@ -238,7 +236,7 @@ namespace PI.EscalationBusiness
 
                                             if (lstwork[i].RecipientType == "TO")
                                             {
-                                                if (b == 0)
+                                                if (To == "")
                                                 {
                                                     To = EmployeeMail;
                                                 }
@@ -249,7 +247,7 @@ namespace PI.EscalationBusiness
                                             }
                                             else if (lstwork[i].RecipientType == "CC")
                                             {
-                                                if (b == 0)
+                                                if (CC == "")
                                                 {
                                                     CC = EmployeeMail;
                                                 }
@@ -272,9 +270,8 @@ namespace PI.EscalationBusiness
                                         // _dtable is reused here and its earlier contents are
                                         // discarded.
                                         _dtable = loData.GetUserDetailsDetails(Usergroup, null, escalationExecution.ProjectID_CH_tblProjectBasics.GetValueOrDefault(), null, null, null);
-                                        // When the group returns no rows, lstEmp keeps the list
-                                        // from the previous group, or stays empty if there was
-                                        // none.
+                                        // When the group returns no rows, lstEmp is empty.
+                                        lstEmp = new List<CH_tblEmployeeBasics>();
                                         if (_dtable.Rows.Count > 0)
                                         {
                                             lstEmp = _dtable.AsEnumerable().Select(item => new CH_tblEmployeeBasics
@@ -299,7 +296,7 @@ namespace PI.EscalationBusiness
 
                                             if (lstwork[i].RecipientType == "TO")
                                             {
-                                                if (b == 0)
+                                                if (To == "")
                                                 {
                                                     To = EmployeeMail;
                                                 }
@@ -310,7 +307,7 @@ namespace PI.EscalationBusiness
                                             }
                                             else if (lstwork[i].RecipientType == "CC")
                                             {
-                                                if (b == 0)
+                                                if (CC == "")
                                                 {
                                                     CC = EmployeeMail;
                                                 }
@@ -326,9 +323,10 @@ namespace PI.EscalationBusiness
 
                         }
 
-                        // Pushes are sent inside the recipient loop, once for each workflow row,
-                        // and only for that row's recipient kind.
-                        if (approved)
+                        // Pushes are sent inside the recipient loop, once for the step's "PSH" row,
+                        // and only for that row's recipient kind. They need an active activity of
+                        // the project (lstBPMS[0]); without one no push is sent.
+                        if (approved && lstBPMS.Count > 0 && lstwork[i].NotificationTypeInspection == "PSH")
                         {
                             using (pidevEntities _dbContext = new pidevEntities())
                             {
@@ -337,16 +335,15 @@ namespace PI.EscalationBusiness
                                     string BPMdeatils = "";
                                     if (BPMActivityID != 0)
                                     {
-                                        // Min over StartDate throws if no active activity matches,
-                                        // and the whole step then ends in the catch block. The
-                                        // format "dd/M/yyyy" pads the day but not the month, so
-                                        // day 5 of month 3 prints as "05/3/" followed by the
-                                        // four-digit year.
-                                        BPMdeatils = _dbContext.PI_BPMActivitiesExecution.Where(a => a.ProjectId_CH_tblProjectBasics == ProjectId && a.Type == "T" && a.Active == true && a.ID == BPMActivityID).Select(a => a.StartDate).Min().ToString("dd/M/yyyy", CultureInfo.InvariantCulture);
+                                        // Min over StartDate is null if no active activity matches,
+                                        // and the date is then left empty. The format "dd/M/yyyy"
+                                        // pads the day but not the month, so day 5 of month 3
+                                        // prints as "05/3/" followed by the four-digit year.
+                                        BPMdeatils = _dbContext.PI_BPMActivitiesExecution.Where(a => a.ProjectId_CH_tblProjectBasics == ProjectId && a.Type == "T" && a.Active == true && a.ID == BPMActivityID).Select(a => (DateTime?)a.StartDate).Min()?.ToString("dd/M/yyyy", CultureInfo.InvariantCulture);
                                     }
                                     else
                                     {
-                                        BPMdeatils = _dbContext.PI_BPMActivitiesExecution.Where(a => a.ProjectId_CH_tblProjectBasics == ProjectId && a.Type == "T" && a.Active == true).Select(a => a.StartDate).Min().ToString("dd/M/yyyy", CultureInfo.InvariantCulture);
+                                        BPMdeatils = _dbContext.PI_BPMActivitiesExecution.Where(a => a.ProjectId_CH_tblProjectBasics == ProjectId && a.Type == "T" && a.Active == true).Select(a => (DateTime?)a.StartDate).Min()?.ToString("dd/M/yyyy", CultureInfo.InvariantCulture);
                                     }
 
                                     var clientId = template[0].clientId;
@@ -373,10 +370,13 @@ namespace PI.EscalationBusiness
                                     {
                                         for (int n = 0; n < lstBPM.Count; n++)
                                         {
-                                            // Only one supervisor level is used for the push,
-                                            // whatever ImmediateSupervisorLevel says. An unmapped
-                                            // employee gets 0.
-                                            int Supeg = _dbContext.PI_SUPERVISORMAPPING.Where(a => a.EmployeeId_CH_tblEmployeeBasics == lstBPM[n].EmployeeId_CH_tblEmployeeBasics.Value).Select(a => a.ImmediateSupervisorID).FirstOrDefault();
+                                            // The push climbs the supervisor chain to the level
+                                            // that receives the mail. An unmapped employee gets 0.
+                                            int Supeg = lstBPM[n].EmployeeId_CH_tblEmployeeBasics.Value;
+                                            for (int e = 1; e <= lstwork[i].ImmediateSupervisorLevel; e++)
+                                            {
+                                                Supeg = _dbContext.PI_SUPERVISORMAPPING.Where(a => a.EmployeeId_CH_tblEmployeeBasics == Supeg).Select(a => a.ImmediateSupervisorID).FirstOrDefault();
+                                            }
 
                                             if (idsArr[0] != null)
                                                 BLPushNotification.SavePushNotification(idsArr, ClientBasic, lstBPMS[0].AgendamentorId_CH_tblagendamentor, template[0].EntityID, ProjectId, Supeg, template[0].ProductId, "INS", "U", lstBPM[n].ID_PI_BPMDefinitionActivites, lstBPM[n].ID, "INSCRE");
@@ -397,8 +397,9 @@ namespace PI.EscalationBusiness
                                             long Usergroup = Convert.ToInt64(lstwork[i].ID_PI_UserGroup);
                                             // The group's members are queried again for the push.
                                             // The same rule applies as before: an empty result
-                                            // leaves lstEmp holding earlier members.
+                                            // leaves lstEmp empty.
                                             _dtable = loData.GetUserDetailsDetails(Usergroup, null, escalationExecution.ProjectID_CH_tblProjectBasics.GetValueOrDefault(), null, null, null);
+                                            lstEmp = new List<CH_tblEmployeeBasics>();
                                             if (_dtable.Rows.Count > 0)
                                             {
                                                 lstEmp = _dtable.AsEnumerable().Select(item => new CH_tblEmployeeBasics
@@ -421,9 +422,11 @@ namespace PI.EscalationBusiness
                     
                     if (compilent)
                     {
-                        // The configured escalation addresses are appended directly to CC. No
-                        // comma is inserted here.
-                        CC = CC + getEscalationEmailID(escalationExecution.ID_PI_EscalationWorkFlowDetails.GetValueOrDefault());
+                        // The configured escalation addresses are added to CC. Rows repeat for
+                        // each notification type, so each address is kept once and empty
+                        // entries are dropped.
+                        To = string.Join(",", (To ?? "").Split(',').Where(a => a != "").Distinct());
+                        CC = string.Join(",", (CC + "," + getEscalationEmailID(escalationExecution.ID_PI_EscalationWorkFlowDetails.GetValueOrDefault())).Split(',').Where(a => a != "").Distinct());
                         Logger.TraceLog("Event Email Sending from Inspection", "");
                         // The mail id returned here is the value stored by
                         // updateEscalationExecution below. Without the "EML" code it keeps

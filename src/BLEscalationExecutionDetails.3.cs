@@ -171,6 +171,7 @@ namespace PI.EscalationBusiness
                     bool IsNCSent = false;
                     bool IstaskSent = false;
 
+                    // The result is true when any notification type went out.
                     //Mail Section
                     foreach (var notificationType in lstnotificationType)
                     {
@@ -181,7 +182,7 @@ namespace PI.EscalationBusiness
                             if (!IsNCSent)
                             {
                                 NCcontent = loData.NCEmailcontent(escalationExecutionDetail.ID_TM_Task);
-                                IsmailSend = SendEscalationNotificationMail(escalationWorkFlowDetail, lstEscalationAudiences, escalationExecutionDetail, NCcontent);
+                                IsmailSend |= SendEscalationNotificationMail(escalationWorkFlowDetail, lstEscalationAudiences, escalationExecutionDetail, NCcontent);
                             }
                             IsNCSent = true;
                         }
@@ -189,7 +190,7 @@ namespace PI.EscalationBusiness
                         {
                             if (!IstaskSent)
                             {
-                                IsmailSend = SendEscalationNotification(escalationWorkFlowDetail, lstEscalationAudiences, escalationExecutionDetail);
+                                IsmailSend |= SendEscalationNotification(escalationWorkFlowDetail, lstEscalationAudiences, escalationExecutionDetail);
                             }
 
                             IstaskSent = true;
@@ -197,7 +198,7 @@ namespace PI.EscalationBusiness
                         else //SMS Section
                         {
                             // Any code that is neither "EML" nor "PSH" is treated as SMS.
-                            IsmailSend = SendEscalationSMS();
+                            IsmailSend |= SendEscalationSMS();
                         }
 
                     }
@@ -249,7 +250,8 @@ namespace PI.EscalationBusiness
                             {
                                 // Each comma-separated group ID must parse as a number.
                                 // Convert.ToInt64 throws on text, and the outer catch then ends
-                                // the whole run. IDs of zero or less are skipped.
+                                // the whole run. IDs of zero or less are skipped. The users of
+                                // every group are added once each to the TO or CC list.
                                 string[] lisGroup = lstEscalationWorkFlowDetail[i].UserGroupIDs.Split(',');
                                 foreach (string stridGroup in lisGroup)
                                 {
@@ -259,27 +261,23 @@ namespace PI.EscalationBusiness
                                         DataTable dtUser = loData.GetUserDetailsDetails(lngusergrpid, null, null, null, escalationExecutionDetail.ProductID, null);
                                         if (dtUser.Rows.Count > 0 && lstEscalationWorkFlowDetail[i].RecipientType == "TO")
                                         {
-                                            // Each group that returns users replaces the TO list
-                                            // rather than adding to it, so the last such "TO"
-                                            // group decides the recipients. The same holds for CC
-                                            // below.
-                                            lstTOUser = dtUser.AsEnumerable().Select(item =>
+                                            lstTOUser.AddRange(dtUser.AsEnumerable().Select(item =>
                                             new CH_tblEmployeeBasics
                                             {
                                                 EmployeeId = item.Field<int>("EmployeeId"),
                                                 EmailId = item.Field<string>("EmailId"),
                                                 EmployeeName = item.Field<string>("EmployeeName")
-                                            }).ToList<CH_tblEmployeeBasics>();
+                                            }).Where(user => !lstTOUser.Exists(a => a.EmployeeId == user.EmployeeId)).ToList<CH_tblEmployeeBasics>());
                                         }
                                         if (dtUser.Rows.Count > 0 && lstEscalationWorkFlowDetail[i].RecipientType == "CC")
                                         {
-                                            lstCCUser = dtUser.AsEnumerable().Select(item =>
+                                            lstCCUser.AddRange(dtUser.AsEnumerable().Select(item =>
                                             new CH_tblEmployeeBasics
                                             {
                                                 EmployeeId = item.Field<int>("EmployeeId"),
                                                 EmailId = item.Field<string>("EmailId"),
                                                 EmployeeName = item.Field<string>("EmployeeName")
-                                            }).ToList<CH_tblEmployeeBasics>();
+                                            }).Where(user => !lstCCUser.Exists(a => a.EmployeeId == user.EmployeeId)).ToList<CH_tblEmployeeBasics>());
                                         }
                                     }
                                 }
@@ -291,8 +289,8 @@ namespace PI.EscalationBusiness
                                 string sendEmailTO = string.Empty;
                                 string sendEmailCC = string.Empty;
 
-                                //agenda ids mapped by TO person
-                                List<int> listTOEntityIDs = loData.GetEntityIds(lstTOUser[intEmailRecipients].EmployeeId, 0, escalationExecutionDetail.ProductID).Split(',').Select(int.Parse).ToList();
+                                //agenda ids mapped by TO person (none when the lookup returns an empty string)
+                                List<int> listTOEntityIDs = loData.GetEntityIds(lstTOUser[intEmailRecipients].EmployeeId, 0, escalationExecutionDetail.ProductID).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList();
                                
                                 List<int> lstids = new List<int>();
                                 //list of all mapped agenda ids
@@ -386,17 +384,16 @@ namespace PI.EscalationBusiness
                 UserItemDetails CCUser = new UserItemDetails();
                 string strEmployeeID = string.Empty;
 
-                // If several workflow entries share a recipient type, the last one wins for TO and
-                // for CC.
+                // Workflow entries that share a recipient type add up, for TO and for CC.
                 foreach (EscalationWorkFlowDetail workFlowDetail in lstEscalationWorkFlowDetail)
                 {
                     if (workFlowDetail.RecipientType == "TO")
                     {
-                        sendToUser = GetUserDetails(workFlowDetail.Recipient, workFlowDetail.UserGroupIDs, escalationExecutionDetail.AllocatorID, escalationExecutionDetail.ResponsibleID, escalationExecutionDetail.ID_TM_Task, null, null, "", entityID, productId);
+                        sendToUser = AddRecipients(sendToUser, GetUserDetails(workFlowDetail.Recipient, workFlowDetail.UserGroupIDs, escalationExecutionDetail.AllocatorID, escalationExecutionDetail.ResponsibleID, escalationExecutionDetail.ID_TM_Task, null, null, "", entityID, productId));
                     }
                     if (workFlowDetail.RecipientType == "CC")
                     {
-                        CCUser = GetUserDetails(workFlowDetail.Recipient, workFlowDetail.UserGroupIDs, escalationExecutionDetail.AllocatorID, escalationExecutionDetail.ResponsibleID, escalationExecutionDetail.ID_TM_Task, null, null, escalationExecutionDetail.EmailId, entityID, productId);
+                        CCUser = AddRecipients(CCUser, GetUserDetails(workFlowDetail.Recipient, workFlowDetail.UserGroupIDs, escalationExecutionDetail.AllocatorID, escalationExecutionDetail.ResponsibleID, escalationExecutionDetail.ID_TM_Task, null, null, escalationExecutionDetail.EmailId, entityID, productId));
                     }
                 }
                 if (sendToUser.emailIDs != null && sendToUser.emailIDs.Length > 0)
@@ -620,20 +617,19 @@ namespace PI.EscalationBusiness
                         UserItemDetails sendToUser = new UserItemDetails();
                         UserItemDetails CCUser = new UserItemDetails();
                         lstUserGroup = pidevEntities.PI_EmployeeUserGroups.Where(a => a.ID_PI_UserGroup == escalationWorkFlowDetail.ID_PI_UserGroup).ToList();
-                        // If several audience entries share a recipient type, the last one wins
-                        // for TO and for CC.
+                        // Audience entries that share a recipient type add up, for TO and for CC.
                         foreach (EscalationAudience escalationAudience in lstEscalationAudiences)
                         {
                             if (escalationAudience.RecipientType == "TO")
                             {
-                                sendToUser = GetUserDetails(escalationAudience.Recipient, escalationAudience.UserGroupIDs, escalationExecutionDetail.AllocatorID, escalationExecutionDetail.ResponsibleID, escalationExecutionDetail.ID_TM_Task, null, null, "", 0, 0);
+                                sendToUser = AddRecipients(sendToUser, GetUserDetails(escalationAudience.Recipient, escalationAudience.UserGroupIDs, escalationExecutionDetail.AllocatorID, escalationExecutionDetail.ResponsibleID, escalationExecutionDetail.ID_TM_Task, null, null, "", 0, 0));
 
                             }
                             if (escalationAudience.RecipientType == "CC")
                             {
                                 // Only the CC lookup receives the step's configured e-mail ID. The
                                 // TO lookup passes an empty string.
-                                CCUser = GetUserDetails(escalationAudience.Recipient, escalationAudience.UserGroupIDs, escalationExecutionDetail.AllocatorID, escalationExecutionDetail.ResponsibleID, escalationExecutionDetail.ID_TM_Task, null, null, escalationWorkFlowDetail.EmailId, 0, 0);
+                                CCUser = AddRecipients(CCUser, GetUserDetails(escalationAudience.Recipient, escalationAudience.UserGroupIDs, escalationExecutionDetail.AllocatorID, escalationExecutionDetail.ResponsibleID, escalationExecutionDetail.ID_TM_Task, null, null, escalationWorkFlowDetail.EmailId, 0, 0));
 
                             }
                         }

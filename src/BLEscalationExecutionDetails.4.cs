@@ -57,21 +57,20 @@ namespace PI.EscalationBusiness
                             // one entry or the indexer throws into the catch below.
                             GetUserIds(lstEscalationAudiences[0].Recipient, 0, escalationExecutionDetail.AllocatorID, escalationExecutionDetail.ResponsibleID,
                                 escalationExecutionDetail.ID_TM_Task, null, null, escalationWorkFlowDetail.EmailId);
-                            // When several audiences share a RecipientType, the last one wins,
-                            // because each match replaces the earlier result.
+                            // Audiences that share a RecipientType add up.
                             foreach (EscalationAudience audience in lstEscalationAudiences)
                             {
                                 if (audience.RecipientType == "TO")
                                 {
-                                    userItemDetailsTO = GetUserDetails(audience.Recipient, audience.UserGroupIDs,
+                                    userItemDetailsTO = AddRecipients(userItemDetailsTO, GetUserDetails(audience.Recipient, audience.UserGroupIDs,
                                 escalationExecutionDetail.AllocatorID, escalationExecutionDetail.ResponsibleID,
-                                escalationExecutionDetail.ID_TM_Task, null, null);
+                                escalationExecutionDetail.ID_TM_Task, null, null));
                                 }
                                 if (audience.RecipientType == "CC")
                                 {
-                                    userItemDetailsCC = GetUserDetails(audience.Recipient, audience.UserGroupIDs,
+                                    userItemDetailsCC = AddRecipients(userItemDetailsCC, GetUserDetails(audience.Recipient, audience.UserGroupIDs,
                                 escalationExecutionDetail.AllocatorID, escalationExecutionDetail.ResponsibleID,
-                                escalationExecutionDetail.ID_TM_Task, null, null, escalationExecutionDetail.EmailId);
+                                escalationExecutionDetail.ID_TM_Task, null, null, escalationExecutionDetail.EmailId));
                                 }
                             }
 
@@ -258,14 +257,15 @@ namespace PI.EscalationBusiness
                                     {
                                         // A listed day earlier in the week wraps to next week.
                                         // Example: today Friday (5), list "1" gives (1 - 5 + 7) %
-                                        // 7 = 3 days, so Monday.
-                                        days = ((Convert.ToInt32(v) - (int)alertDate.DayOfWeek) + 7) % 7;
+                                        // 7 = 3 days, so Monday. The nearest such day is kept.
+                                        days = Math.Min(days, ((Convert.ToInt32(v) - (int)alertDate.DayOfWeek) + 7) % 7);
                                         break;
                                     }
                                     else
                                     {
-                                        days = ((1 - (int)alertDate.DayOfWeek) + 7) % 7;
-                                        days = Convert.ToInt32(arrDays[arrDays.Length - 1]) - arr[0];
+                                        // Today itself recurs in 7 days; a later day is found
+                                        // above once i reaches it.
+                                        days = Math.Min(days, ((Convert.ToInt32(v) - (int)alertDate.DayOfWeek) + 6) % 7 + 1);
                                     }
                                 }
                             }
@@ -368,7 +368,7 @@ namespace PI.EscalationBusiness
                 dtVale = loData.GetEscalationWorkFlowDetails(escalationWorkflowID, escalationWorkflowDetailsID);
                 escalationWorkFlowDetails = dtVale.AsEnumerable().Select(item => new EscalationWorkFlowDetail()
                 {
-                    ID_PI_UserGroup = item.Field<long>("ID_PI_UserGroup"),
+                    ID_PI_UserGroup = item.Field<long?>("ID_PI_UserGroup"),
                     Recipient = item.Field<string>("Recipient"),
                     EmailId = item.Field<string>("EmailId"),
                     ID = item.Field<long>("ID_PI_EscalationWorkFlowDetails"),                    

@@ -42,6 +42,7 @@ namespace PI.EscalationBusiness
                 // non-numeric entry throws here, which ends in the null return.
                 foreach (string items in UserGroupIDs.Split(','))
                 {
+                    Users = new List<CH_tblEmployeeBasics>();
                     Ugroup = Convert.ToInt64(items);
                     if (Ugroup > 0)
                     {
@@ -51,9 +52,8 @@ namespace PI.EscalationBusiness
                         if (ds.Rows.Count > 0)
                         {
 
-                            // This replaces Users rather than appending to it. If a group returns
-                            // no rows, the list from the previous group is kept and merged into
-                            // details a second time.
+                            // Users holds this group's members only. A group that returns no
+                            // rows adds no one.
                             Users = (from item in ds.AsEnumerable()
                                      select new CH_tblEmployeeBasics
                                      {
@@ -65,13 +65,13 @@ namespace PI.EscalationBusiness
                         }
                     }
 
-                    // The block below runs once per group entry. With several entries, the
-                    // allocator or responsible person is added to details once for each of them.
+                    // The block below runs once per group entry. The allocator or responsible
+                    // person is added once, with the first entry.
                     using (pidevEntities context = new pidevEntities())
                     {
                         
                         #region[Allocator and Responsible User IDs]
-                        if (Recipient == PI.Entity.Recipient.Allocator.ToString() && AllocatorID > 0)
+                        if (Recipient == PI.Entity.Recipient.Allocator.ToString() && AllocatorID > 0 && details.emailIDs == null)
                         {
                             Users.Add(new CH_tblEmployeeBasics
                             {
@@ -80,7 +80,7 @@ namespace PI.EscalationBusiness
                             });
                         }
 
-                        if (Recipient == PI.Entity.Recipient.Responsible.ToString() && ResponsibleID > 0)
+                        if (Recipient == PI.Entity.Recipient.Responsible.ToString() && ResponsibleID > 0 && details.emailIDs == null)
                         {
                             Users.Add(new CH_tblEmployeeBasics
                             {
@@ -92,9 +92,9 @@ namespace PI.EscalationBusiness
                         #endregion
                         if (Users.Count > 0)
                         {
-                            // CH_tblEmployeeBasics is compared by reference here, so rows for the
-                            // same employee from different sources are not merged.
-                            Users = Users.Distinct().ToList();
+                            // Rows for the same employee from different sources are merged by
+                            // EmployeeId.
+                            Users = Users.GroupBy(a => a.EmployeeId).Select(a => a.First()).ToList();
                             // Each array gets one slot beyond the user count. This spare last slot
                             // is where EmailId is written further down; if it stays unused it
                             // keeps null, null and 0.
@@ -178,10 +178,30 @@ namespace PI.EscalationBusiness
             }
             catch (Exception ex)
             {
-                Logger.ErrorLog("Function Error in GetUserIds()" + ex.Message, "");
+                Logger.ErrorLog("Function Error in GetUserDetails()" + ex.Message, "");
             }
 
             return null;
+        }
+
+        /// <summary>
+        /// The recipients of one more audience row added to those of the rows before it. The
+        /// earlier list's unused spare slots are dropped, so only the last spare slot stays. A
+        /// failed lookup (null) on either side gives null.
+        /// </summary>
+        static UserItemDetails AddRecipients(UserItemDetails details, UserItemDetails more)
+        {
+            if (details == null || more == null || details.emailIDs == null || more.emailIDs == null)
+            {
+                return details == null || more == null ? null : details.emailIDs == null ? more : details;
+            }
+            int[] used = Enumerable.Range(0, details.emailIDs.Length).Where(k => details.emailIDs[k] != null || details.UserIds[k] != 0).ToArray();
+            return new UserItemDetails
+            {
+                emailIDs = used.Select(k => details.emailIDs[k]).Concat(more.emailIDs).ToArray(),
+                userNames = used.Select(k => details.userNames[k]).Concat(more.userNames).ToArray(),
+                UserIds = used.Select(k => details.UserIds[k]).Concat(more.UserIds).ToArray()
+            };
         }
     }
 

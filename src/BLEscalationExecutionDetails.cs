@@ -272,10 +272,10 @@ namespace PI.EscalationBusiness
                     EntityId_PI_Entity = item.Field<Nullable<long>>("EntityId_PI_Entity"),
                     ProjectCode = item.Field<string>("ProjectCode")
                 }).FirstOrDefault();
-                // Reminders only go out while the project is still Pending. Any other status
-                // deactivates the entry in the else branch and returns false, so it is not picked
-                // up again.
-                if (ProjectDetails.StatusID_PI_StatusInformation != null && ProjectDetails.StatusID_PI_StatusInformation == (int)EntityExecutionStatus.Pending)
+                // Reminders only go out while the project is still Pending. Any other status, or a
+                // missing project, deactivates the entry in the else branch and returns false, so
+                // it is not picked up again.
+                if (ProjectDetails != null && ProjectDetails.StatusID_PI_StatusInformation != null && ProjectDetails.StatusID_PI_StatusInformation == (int)EntityExecutionStatus.Pending)
                 {  
                     DataTable dt_EscalationActivity = loData1.GetEscalationExecutionById(escalationExecution.ID);
                     EscalationExecutionDetail escalation = new EscalationExecutionDetail();
@@ -306,19 +306,18 @@ namespace PI.EscalationBusiness
                         string strTo = "";
                         string strCC = "";
                         EmailBusiness loEmailBusiness = new EmailBusiness();
-                        // Each matching row replaces the earlier TO or CC result rather than
-                        // adding to it. The addresses of the last TO row and the last CC row are
-                        // the ones used.
+                        // Each matching row adds its addresses to those of the earlier TO or CC
+                        // rows.
                         foreach (EscalationWorkFlowDetail item in excalationUserGroup) //Execute Foreach Block For Notification Template TO And CC
                         {
 
                             if (item.RecipientType == "TO")
                             {
-                                userItemDetailsTo = GetUserDetails(item.Recipient, item.UserGroupIDs, escalation.AllocatorID, escalation.ResponsibleID, null, ProjectDetails.ProjectId, null, "", ProjectDetails.EntityId_PI_Entity, ProjectDetails.PIServiceTypeID);//recipent is to field of emails
+                                userItemDetailsTo = AddRecipients(userItemDetailsTo, GetUserDetails(item.Recipient, item.UserGroupIDs, escalation.AllocatorID, escalation.ResponsibleID, null, ProjectDetails.ProjectId, null, "", ProjectDetails.EntityId_PI_Entity, ProjectDetails.PIServiceTypeID));//recipent is to field of emails
                             }
                             if (item.RecipientType == "CC")
                             {
-                                userItemDetailsCC = GetUserDetails(item.Recipient, item.UserGroupIDs, escalation.AllocatorID, escalation.ResponsibleID, null, ProjectDetails.ProjectId, null, escalation.EmailId, ProjectDetails.EntityId_PI_Entity, ProjectDetails.PIServiceTypeID);
+                                userItemDetailsCC = AddRecipients(userItemDetailsCC, GetUserDetails(item.Recipient, item.UserGroupIDs, escalation.AllocatorID, escalation.ResponsibleID, null, ProjectDetails.ProjectId, null, escalation.EmailId, ProjectDetails.EntityId_PI_Entity, ProjectDetails.PIServiceTypeID));
                             }
                         }
                         if (((userItemDetailsTo.emailIDs != null) && (userItemDetailsTo.emailIDs.Length != 0)))
@@ -416,14 +415,14 @@ namespace PI.EscalationBusiness
                     if (excalationUserGroup.Count > 0)
                     {
                         // A summary is sent when notification rules are configured for this
-                        // category. Inspection ("INS") rows are sent regardless of those rules, so
-                        // an INS row that also has rules configured is sent twice. The result
-                        // reflects the last send.
+                        // category. Inspection ("INS") rows are sent regardless of those rules, and
+                        // once only when rules are configured as well. The result reflects the
+                        // last send.
                         if (loData.CheckNotificationRulesConfigured(escalationExecution.ID_PI_EscalationWorkFlowDetails.GetValueOrDefault(0), escalation.NotificationFor))
                         {
                             isSendExecuted = ExecuteSummarizedEscalation(excalationUserGroup, escalation, escalationExecution.ID_PI_EscalationWorkFlowDetails.GetValueOrDefault(0));
                         }
-                        if (escalation.NotificationFor == "INS")
+                        else if (escalation.NotificationFor == "INS")
                         {
                             isSendExecuted = ExecuteSummarizedEscalation(excalationUserGroup, escalation, escalationExecution.ID_PI_EscalationWorkFlowDetails.GetValueOrDefault(0));
                         }                        
@@ -498,13 +497,13 @@ namespace PI.EscalationBusiness
                                     }
                                     long MailId = 0;
                                     // Recipients are mailed one at a time, and empty addresses are
-                                    // skipped. Only the mail ID of the last send is kept for the
-                                    // check below.
+                                    // skipped. The highest (latest) mail ID recorded is kept for
+                                    // the check below.
                                     for (int j = 0; j < userItemDetails.emailIDs.Count(); j++)
                                     {
                                         if (!string.IsNullOrEmpty(userItemDetails.emailIDs[j]))
                                         {
-                                            MailId = loEmailBLL.SendDocumentEscalationMail(ClientID, documents.Name, documents.Description, documents.FileName, documents.ValidityDate.Value.ToString(), userItemDetails.userNames[j], userItemDetails.emailIDs[j], "", templatesettings);
+                                            MailId = Math.Max(MailId, loEmailBLL.SendDocumentEscalationMail(ClientID, documents.Name, documents.Description, documents.FileName, documents.ValidityDate.Value.ToString(), userItemDetails.userNames[j], userItemDetails.emailIDs[j], "", templatesettings));
                                         }
                                     }
                                     // A zero mail ID, or a failed entry update, moves on to the

@@ -85,6 +85,58 @@ namespace PI.EscalationBusiness.Tests
             Assert.Equal(0, Execution(entry)["ExecutionStatus"]);
         }
 
+        [Theory]
+        [InlineData("Supervisor", 10, "vic@example.com,gus@example.com")]
+        [InlineData("User", 0, "uma@example.com")]
+        public void EachRowAddsItsRecipientsOnceWithSeparators(string recipient, long group, string expectedTo)
+        {
+            NotificationType("EML", 1);
+            NotificationType("PSH", 2);
+            Db.Run(@"UPDATE ""PI_EscalationWorkFlowDetails"" SET ""Recipient"" = @r, ""ID_PI_UserGroup"" = @g", "r", recipient, "g", group);
+            Entry(false);
+
+            run.ExecuteEscalationData();
+
+            Assert.Equal(new object[] { expectedTo, "esc@example.com" }, new[] { Mails().Single()["MailTo"], Mails().Single()["MailCC"] });
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void PushStepWithoutAnActiveActivityStillMailsAndIsRecorded(bool configuredActivity)
+        {
+            NotificationType("EML", 1);
+            NotificationType("PSH", 2);
+            Db.Run(@"UPDATE ""PI_EscalationWorkFlowDetails"" SET ""ID_PI_UserGroup"" = 10; UPDATE ""PI_BPMActivitiesExecution"" SET ""Active"" = false");
+            long entry = Entry(false);
+            if (configuredActivity)
+            {
+                Db.Run(@"UPDATE ""PI_EscalationExecution"" SET ""ID_PI_BPMActivitiesExecution"" = 1;
+                    INSERT INTO ""PI_BPMActivitiesExecution"" (""ProjectId_CH_tblProjectBasics"", ""EmployeeId_CH_tblEmployeeBasics"", ""Type"", ""StartDate"") VALUES (100, 5, 'T', '2026-12-06')");
+            }
+
+            run.ExecuteEscalationData();
+
+            Assert.Equal("vic@example.com,gus@example.com", Mails().Single()["MailTo"]);
+            Assert.Equal(0, Execution(entry)["ExecutionStatus"]);
+            Assert.Equal(configuredActivity ? 1L : 0L, Db.Value(@"SELECT count(*) FROM ""Notification"""));
+        }
+
+        [Fact]
+        public void ConfiguredActivityWithoutStaffIsRecorded()
+        {
+            NotificationType("EML", 1);
+            NotificationType("PSH", 2);
+            Db.Run(@"UPDATE ""PI_EscalationWorkFlowDetails"" SET ""Recipient"" = 'Manager'");
+            long entry = Entry(false);
+            Db.Run(@"UPDATE ""PI_EscalationExecution"" SET ""ID_PI_BPMActivitiesExecution"" = 2;
+                INSERT INTO ""PI_BPMActivitiesExecution"" (""ProjectId_CH_tblProjectBasics"", ""Type"", ""StartDate"") VALUES (100, 'T', '2026-12-06')");
+
+            run.ExecuteEscalationData();
+
+            Assert.Equal(0, Execution(entry)["ExecutionStatus"]);
+        }
+
         [Fact]
         public void DisabledEscalationSendsNothingAndRecordsIt()
         {
@@ -103,13 +155,13 @@ namespace PI.EscalationBusiness.Tests
         {
             NotificationType("EML", 3);
             Db.Run(@"INSERT INTO ""PI_EscalationAudience"" (""ID_PI_EscalationWorkFlowDetails"", ""Recipient"", ""RecipientType"", ""ID_PI_UserGroup"") VALUES
-                (@s, 'User', 'TO', '10'), (@s, 'User', 'CC', '20')", "s", step);
+                (@s, 'User', 'TO', '10'), (@s, 'User', 'TO', '20'), (@s, 'User', 'CC', '20')", "s", step);
             long entry = Entry(true);
 
             Assert.True(run.ExecuteEscalationData());
 
             DataRow mail = Mails().Single();
-            Assert.Equal(new object[] { "gus@example.com", "cleo@example.com", "Reminder P-1" }, new[] { mail["MailTo"], mail["MailCC"], mail["Subject"] });
+            Assert.Equal(new object[] { "gus@example.com,cleo@example.com", "cleo@example.com", "Reminder P-1" }, new[] { mail["MailTo"], mail["MailCC"], mail["Subject"] });
             Assert.Equal("Inspection Fire safety of project P-1 - Plant is still pending: 1 open assignment(s).", mail["Body"]);
             DataRow next = Db.Rows(@"SELECT * FROM ""PI_EscalationExecution"" WHERE ""ID"" <> @id", "id", entry).Rows[0];
             Assert.True((bool)next["IsActive"]);

@@ -61,14 +61,36 @@ namespace PI.EscalationBusiness.Tests
             Assert.Equal(2, mails.Length);
         }
 
+        [Fact]
+        public void EveryToGroupIsMailed()
+        {
+            Db.Run(@"INSERT INTO ""CH_tblEmployeeBasics"" VALUES (4, 'dan@example.com', 'Dan');
+                INSERT INTO ""PI_EmployeeUserGroups"" VALUES (30, 4);
+                INSERT INTO ""PI_EmployeeEntityMapping"" VALUES (4, 51, 3);
+                UPDATE ""PI_EscalationAudience"" SET ""ID_PI_UserGroup"" = '30,10' WHERE ""RecipientType"" = 'TO';
+                INSERT INTO ""PI_EscalationNotificationRule"" (""ID_PI_EscalationWorkFlowDetails"", ""NotificationFor"") VALUES (@s, 'NC');
+                INSERT INTO ""PI_EscalationExecution"" (""ID_PI_EscalationWorkFlow"", ""ID_PI_EscalationWorkFlowDetails"", ""AlertDate"") VALUES (@w, @s, @a)",
+                "s", step, "w", workFlow, "a", DateTime.Now.AddMinutes(-1));
+
+            Assert.True(run.ExecuteEscalationData());
+
+            Assert.Equal(new object[] { "dan@example.com", "", "tom@example.com", "cara@example.com", "tom@example.com", "" },
+                Mails().SelectMany(m => new[] { m["MailTo"], m["MailCC"] }));
+        }
+
         [Theory]
-        [InlineData("NC", 0)]
-        [InlineData("INS", 2)]
-        public void WithoutRulesOnlyInspectionSummariesGoOut(string category, int expectedMails)
+        [InlineData("NC", false, 0)]
+        [InlineData("INS", false, 2)]
+        [InlineData("INS", true, 2)]
+        public void SummariesGoOutOnceForTheirRulesOrForInspections(string category, bool rule, int expectedMails)
         {
             Db.Run(@"UPDATE ""PI_EscalationWorkFlowDetails"" SET ""NotificationCategory"" = @c;
                 INSERT INTO ""PI_EscalationExecution"" (""ID_PI_EscalationWorkFlow"", ""ID_PI_EscalationWorkFlowDetails"", ""AlertDate"") VALUES (@w, @s, @a)",
                 "c", category, "s", step, "w", workFlow, "a", DateTime.Now.AddMinutes(-1));
+            if (rule)
+            {
+                Db.Run(@"INSERT INTO ""PI_EscalationNotificationRule"" (""ID_PI_EscalationWorkFlowDetails"", ""NotificationFor"") VALUES (@s, @c)", "s", step, "c", category);
+            }
 
             run.ExecuteEscalationData();
 

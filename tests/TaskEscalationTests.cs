@@ -43,18 +43,20 @@ namespace PI.EscalationBusiness.Tests
         [Fact]
         public void RunMailsAndPushesTheDueTaskEscalationAndSchedulesIt()
         {
+            Db.Run(@"INSERT INTO ""PI_EscalationAudience"" (""ID_PI_EscalationWorkFlowDetails"", ""Recipient"", ""RecipientType"", ""ID_PI_UserGroup"") VALUES (@s, 'User', 'TO', '20')",
+                "s", step);
             long due = Entry(DateTime.Now.AddMinutes(-5));
             long later = Entry(DateTime.Now.AddDays(1));
 
             Assert.True(run.ExecuteEscalationData());
 
             DataRow mail = Mails().Single();
-            Assert.Equal("gina@example.com,alan@example.com", mail["MailTo"]);
+            Assert.Equal("gina@example.com,alan@example.com,carl@example.com", mail["MailTo"]);
             Assert.Equal("carl@example.com,rita@example.com,boss@example.com", mail["MailCC"]);
             Assert.Equal("Escalation: Fix leak", mail["Subject"]);
             Assert.Equal("Hello all, Leak found (Open)", mail["Body"]);
             var pushes = Db.Rows(@"SELECT * FROM ""Notification"" WHERE ""UserId"" > 0 ORDER BY ""UserId""").Rows.Cast<DataRow>().ToList();
-            Assert.Equal(new object[] { 1, 3 }, pushes.Select(p => p["UserId"]));
+            Assert.Equal(new object[] { 1, 3, 4 }, pushes.Select(p => p["UserId"]));
             Assert.Equal("Fix leak overdue", pushes[0]["Subject"]);
             Assert.Equal("Plant: task of Alan", pushes[0]["Message"]);
             Assert.Equal(31L, pushes[0]["BusinessVerticalId"]);
@@ -95,17 +97,29 @@ namespace PI.EscalationBusiness.Tests
             Assert.False((bool)row["IsActive"]);
         }
 
-        [Fact]
-        public void WeeklyEntryIsDueOnTheNextListedWeekday()
+        [Theory]
+        [InlineData(new[] { 1 }, 1)]
+        [InlineData(new[] { 0 }, 7)]
+        [InlineData(new[] { 5, 6 }, 5)]
+        public void WeeklyEntryIsDueOnTheNextListedWeekday(int[] daysFromToday, int expectedDays)
         {
             long id = Entry(DateTime.Now);
-            string tomorrow = ((int)DateTime.Today.AddDays(1).DayOfWeek).ToString();
+            string weekdays = string.Join(",", daysFromToday.Select(d => ((int)DateTime.Today.AddDays(d).DayOfWeek)).OrderBy(d => d));
             var entry = new EscalationExecution { ID = id, ID_PI_EscalationWorkFlow = workFlow, ID_PI_EscalationWorkFlowDetails = step, DurationType = "W ",
-                NotificationDays = tomorrow, IsRecurrent = false };
+                NotificationDays = weekdays, IsRecurrent = false };
 
             run.UpdateEscalationExecutionInfo(entry);
 
-            Assert.Equal(DateTime.Today.AddDays(1), ((DateTime)Execution(id)["AlertDate"]).Date);
+            Assert.Equal(DateTime.Today.AddDays(expectedDays), ((DateTime)Execution(id)["AlertDate"]).Date);
+        }
+
+        [Fact]
+        public void RecipientsOfSeveralGroupsAreListedOnce()
+        {
+            UserItemDetails recipients = run.GetUserDetails("Allocator", "10,30", 1, 0, null, null, null);
+
+            Assert.Equal(new[] { 3, 1, 0 }, recipients.UserIds);
+            Assert.Equal(new[] { "gina@example.com", "alan@example.com", null }, recipients.emailIDs);
         }
 
         [Fact]
