@@ -191,9 +191,13 @@ namespace PI.EscalationBusiness
         /// </summary>
         static UserItemDetails AddRecipients(UserItemDetails details, UserItemDetails more)
         {
-            if (details == null || more == null || details.emailIDs == null || more.emailIDs == null)
+            if (details == null || more == null)
             {
-                return details == null || more == null ? null : details.emailIDs == null ? more : details;
+                return null;
+            }
+            if (details.emailIDs == null || more.emailIDs == null)
+            {
+                return details.emailIDs == null ? more : details;
             }
             int[] used = Enumerable.Range(0, details.emailIDs.Length).Where(k => details.emailIDs[k] != null || details.UserIds[k] != 0).ToArray();
             return new UserItemDetails

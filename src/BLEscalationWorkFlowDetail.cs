@@ -157,13 +157,11 @@ namespace PI.EscalationBusiness
 
                 DataTable dtVale = new DataTable();
 
-                BLEscalationWorkFlowDetail blWorkFlowDetail = new BLEscalationWorkFlowDetail();
-
                 if (objEscalationNotificationType.ID > 0)
                 {
-                    DataRow existingWorkflow = loData.GetEscalationNotificationTypeById(objEscalationNotificationType.ID).Rows[0];
-                    objEscalationNotificationType.CreationDate = existingWorkflow.Field<DateTime?>("CreationDate");
-                    objEscalationNotificationType.CreatorUserId = existingWorkflow.Field<int?>("CreatorUserId");
+                    DataRow existingNotificationType = loData.GetEscalationNotificationTypeById(objEscalationNotificationType.ID).Rows[0];
+                    objEscalationNotificationType.CreationDate = existingNotificationType.Field<DateTime?>("CreationDate");
+                    objEscalationNotificationType.CreatorUserId = existingNotificationType.Field<int?>("CreatorUserId");
                 }
 
                 return loData.SaveEscalationWorkFlowNotificationDetails(objEscalationNotificationType);
