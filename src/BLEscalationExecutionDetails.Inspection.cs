@@ -30,7 +30,6 @@ namespace PI.EscalationBusiness
             {
                 DataTable _dtable = new DataTable();
                 var lstEmp = new List<CH_tblEmployeeBasics>();
-                UserItemDetails objUser = new UserItemDetails();
                 EmailBusiness email = new EmailBusiness();
                 List<EscalationNotificationDetails> notidetails = new List<EscalationNotificationDetails>();
                 List<EscalationTemplateDetail> template = new List<EscalationTemplateDetail>();

@@ -39,9 +39,8 @@ namespace PI.EscalationBusiness
         public long IsEscalationActivityEnable(long EscActivityID)
         {
             DLADOConnection loDl = new DLADOConnection();
-            DataTable loDTEscalationStatusContainer =new DataTable();
             long lReturn = 0;
-            loDTEscalationStatusContainer = loDl.GetEnableActivityEscalation(EscActivityID);
+            DataTable loDTEscalationStatusContainer = loDl.GetEnableActivityEscalation(EscActivityID);
             // The empty-string test comes first because DBNull.ToString() returns "", so a NULL
             // first cell is skipped before the cast. The cast to long only succeeds if the column
             // arrives as a boxed Int64.
@@ -89,12 +88,9 @@ namespace PI.EscalationBusiness
         /// </summary>
         public List<EscalationNotificationDetails> getNotificationTemplate(long EscID)
         {
-            List<EscalationNotificationDetails> ltemplatelist = new List<EscalationNotificationDetails>();
-            DataTable data = new DataTable();
-
             // Field<T> throws if a column's type does not match exactly, e.g. ID_PI_EmailTemplates
             // must come back as bigint.
-            ltemplatelist = loData.GetEscalationNotificationTemplate(EscID).AsEnumerable().Select(item =>
+            List<EscalationNotificationDetails> ltemplatelist = loData.GetEscalationNotificationTemplate(EscID).AsEnumerable().Select(item =>
                              new EscalationNotificationDetails
                              {
                                  Notificationcode = item.Field<string>("NotificationType"),
@@ -109,12 +105,9 @@ namespace PI.EscalationBusiness
 
         public List<EscalationNotificationDetails> getNotificationSummerizedTemplate(long EscID)
         {
-            List<EscalationNotificationDetails> ltemplatelist = new List<EscalationNotificationDetails>();
-            DataTable data = new DataTable();
-
             // Only e-mail ("EML") templates are kept, because summarized escalations go out by
             // mail only.
-            ltemplatelist = loData.GetEscalationNotificationTemplate(EscID).AsEnumerable().Where(item=> item.Field<string>("NotificationType")=="EML").Select(item =>
+            List<EscalationNotificationDetails> ltemplatelist = loData.GetEscalationNotificationTemplate(EscID).AsEnumerable().Where(item=> item.Field<string>("NotificationType")=="EML").Select(item =>
                              new EscalationNotificationDetails
                              {
                                  Notificationcode = item.Field<string>("NotificationType"),
@@ -129,12 +122,9 @@ namespace PI.EscalationBusiness
 
         public List<EscalationTemplateDetail> getEscalationTemplateContent(long ProjectId)
         {
-            List<EscalationTemplateDetail> ltemplatelist = new List<EscalationTemplateDetail>();
-            DataTable data = new DataTable();
-
             // ProjectId is narrowed to int before the query. Each Field<T> type here must match
             // the column type returned for that project.
-            ltemplatelist = loData.getEscalationTemplateContent((int)ProjectId).AsEnumerable().Select(item =>
+            List<EscalationTemplateDetail> ltemplatelist = loData.getEscalationTemplateContent((int)ProjectId).AsEnumerable().Select(item =>
                              new EscalationTemplateDetail
                              {
                                  ProjectCode = item.Field<string>("ProjectCode"),
@@ -222,7 +212,6 @@ namespace PI.EscalationBusiness
 
             try
             {
-                List<PI_EmployeeUserGroups> lstUserGroup = new List<PI_EmployeeUserGroups>();
                 CH.Business.EmailBusiness loBusiness = new CH.Business.EmailBusiness();
 
 
@@ -321,7 +310,7 @@ namespace PI.EscalationBusiness
 
                                         if (sendEmailTO != "")
                                         {
-                                            loBusiness.SendSummarizedEscalationmail(Convert.ToInt32(escalationExecutionDetail.ClientId), sendEmailTO, sendEmailCC, emailTemplate, strHTMLContent, "");
+                                            loBusiness.SendSummarizedEscalationmail(escalationExecutionDetail.ClientId, sendEmailTO, sendEmailCC, emailTemplate, strHTMLContent, "");
                                         }
                                     }
 
@@ -335,7 +324,7 @@ namespace PI.EscalationBusiness
                                     var strHTMLContent = ViewSummarizedReport(escalationExecutionDetail.ClientId, activityID, escalationExecutionDetail.ProductID, lsEntityIDs, 0, escalationExecutionDetail.NotificationFor, null,lstTOUser[intEmailRecipients].EmployeeId);
                                     if (sendEmailTO != "")
                                     {
-                                        loBusiness.SendSummarizedEscalationmail(Convert.ToInt32(escalationExecutionDetail.ClientId), sendEmailTO, "", emailTemplate, strHTMLContent, "");
+                                        loBusiness.SendSummarizedEscalationmail(escalationExecutionDetail.ClientId, sendEmailTO, "", emailTemplate, strHTMLContent, "");
                                     }
                                 } 
                                 // Marked as sent for every TO recipient processed, whether or not
@@ -382,7 +371,6 @@ namespace PI.EscalationBusiness
                 CH.Business.EmailBusiness loBusiness = new CH.Business.EmailBusiness();
                 UserItemDetails sendToUser = new UserItemDetails();
                 UserItemDetails CCUser = new UserItemDetails();
-                string strEmployeeID = string.Empty;
 
                 // Workflow entries that share a recipient type add up, for TO and for CC.
                 foreach (EscalationWorkFlowDetail workFlowDetail in lstEscalationWorkFlowDetail)
@@ -419,7 +407,7 @@ namespace PI.EscalationBusiness
                     // An empty entityIds string with a concrete entityId selects the per-entity
                     // report.
                     var strHTMLContent = ViewSummarizedReport(escalationExecutionDetail.ClientId, activityID, productId.GetValueOrDefault(0), "", entityID.GetValueOrDefault(0), escalationExecutionDetail.NotificationFor, ProcedureName, 0);
-                    if (loBusiness.SendSummarizedEscalationmail(Convert.ToInt32(escalationExecutionDetail.ClientId), strSendingemailIds, CCemailID, emailTemplate, strHTMLContent, "") > 0)
+                    if (loBusiness.SendSummarizedEscalationmail(escalationExecutionDetail.ClientId, strSendingemailIds, CCemailID, emailTemplate, strHTMLContent, "") > 0)
                     {
                         IsmailSend = true;
                     }
@@ -445,21 +433,15 @@ namespace PI.EscalationBusiness
             try
             {
                 EscalationADOConnection loEscalation = new EscalationADOConnection();
-                string strHTMLContent = "";
-                string strReports = "";
-                // This is only a placeholder. The data layer call below replaces it with the
-                // header and report HTML.
-                Tuple<string, string> strSelect = new Tuple<string, string>(strHTMLContent, strReports);
                 string strSiteURL = ConfigurationManager.AppSettings["SiteURL"];
                 // The site URL from configuration is passed into the report so that links inside
                 // it are absolute.
-                strSelect = loEscalation.ViewSummarizedReport(clientId, activityId, productId, entityIds, entityId, notificationFor, strSiteURL, StoreProcedureName, EmployeeId);
+                Tuple<string, string> strSelect = loEscalation.ViewSummarizedReport(clientId, activityId, productId, entityIds, entityId, notificationFor, strSiteURL, StoreProcedureName, EmployeeId);
 
                 // The data layer returns HTML-encoded markup. The two parts are joined and then
                 // decoded so the renderer receives real tags.
                 String htmlText = System.Web.HttpUtility.HtmlDecode(strSelect.Item1 + strSelect.Item2);
                 string secondHTMLText = "";
-                PdfSharp.Pdf.PdfDocument doc = new PdfSharp.Pdf.PdfDocument();
 
                 PdfGenerateConfig config = new PdfGenerateConfig();
                 PdfSharp.PageSize setPageSize = PdfSharp.PageSize.A4;
@@ -479,15 +461,13 @@ namespace PI.EscalationBusiness
                     PageSize = setPageSize,
                     PageOrientation = PdfSharp.PageOrientation.Landscape
                 };
-                doc = TheArtOfDev.HtmlRenderer.PdfSharp.PdfGenerator.GeneratePdf(htmlText, config);
+                PdfSharp.Pdf.PdfDocument doc = TheArtOfDev.HtmlRenderer.PdfSharp.PdfGenerator.GeneratePdf(htmlText, config);
 
                 // Page numbers are drawn after rendering, because the total page count is only
                 // known once the HTML has been laid out.
                 for (int i = 0; i < doc.PageCount; i++)
                 {
                     PdfSharp.Pdf.PdfPage page = doc.Pages[i];
-                    double width = (double)page.Width;
-                    double height = (double)page.Height;
                     PdfSharp.Drawing.XGraphics gfx = PdfSharp.Drawing.XGraphics.FromPdfPage(page);
 
                     gfx.DrawString(string.Format("Page {0} of {1}", i + 1, doc.PageCount), fontFooter, PdfSharp.Drawing.XBrushes.Black, pageNoPosition, stylePageFooter);
@@ -533,8 +513,6 @@ namespace PI.EscalationBusiness
                     for (int i = 0; i < secondDoc.PageCount; i++)
                     {
                         PdfSharp.Pdf.PdfPage page = secondDoc.Pages[i];
-                        double width = (double)page.Width;
-                        double height = (double)page.Height;
                         PdfSharp.Drawing.XGraphics gfx = PdfSharp.Drawing.XGraphics.FromPdfPage(page);
 
                         gfx.DrawString(string.Format("Page {0} of {1}", i + 1, secondDoc.PageCount), fontFooter, PdfSharp.Drawing.XBrushes.Black, pageNoPosition, stylePageFooter);
@@ -613,10 +591,8 @@ namespace PI.EscalationBusiness
                     using (pidevEntities pidevEntities = new pidevEntities())
                     {
                         CH.Business.EmailBusiness loBusiness = new CH.Business.EmailBusiness();
-                        List<PI_EmployeeUserGroups> lstUserGroup = new List<PI_EmployeeUserGroups>();
                         UserItemDetails sendToUser = new UserItemDetails();
                         UserItemDetails CCUser = new UserItemDetails();
-                        lstUserGroup = pidevEntities.PI_EmployeeUserGroups.Where(a => a.ID_PI_UserGroup == escalationWorkFlowDetail.ID_PI_UserGroup).ToList();
                         // Audience entries that share a recipient type add up, for TO and for CC.
                         foreach (EscalationAudience escalationAudience in lstEscalationAudiences)
                         {
@@ -671,11 +647,10 @@ namespace PI.EscalationBusiness
                                 CCemailID = CCemailID.TrimEnd(',');
                             }
                             string comment = "";
-                            string TaskCreatedDate = "";
-                            TaskCreatedDate = escalationExecutionDetail.TaskCreatedDate.ToString();
+                            string TaskCreatedDate = escalationExecutionDetail.TaskCreatedDate.ToString();
                             // MailSentAlready is always false here, and the comment is always
                             // empty.
-                            if (loBusiness.SendEscalationNotificationMail(Convert.ToInt32(escalationExecutionDetail.ClientId), strSendingemailIds, CCemailID, escalationExecutionDetail.ProductCode, escalationExecutionDetail.StatusType, 0, Convert.ToInt32(escalationExecutionDetail.ProductID), emailTemplate, sendingToUserName, Convert.ToString(escalationExecutionDetail.DueDate), escalationExecutionDetail.TaskTitle, MailSentAlready, comment, TaskCreatedDate, NCDetail, escalationExecutionDetail.ID_TM_Task) > 0)
+                            if (loBusiness.SendEscalationNotificationMail(escalationExecutionDetail.ClientId, strSendingemailIds, CCemailID, escalationExecutionDetail.ProductCode, escalationExecutionDetail.StatusType, 0, escalationExecutionDetail.ProductID, emailTemplate, sendingToUserName, Convert.ToString(escalationExecutionDetail.DueDate), escalationExecutionDetail.TaskTitle, MailSentAlready, comment, TaskCreatedDate, NCDetail, escalationExecutionDetail.ID_TM_Task) > 0)
                             {
                                 IsEmailSent = true;
                             }

@@ -28,7 +28,6 @@ namespace PI.EscalationBusiness
                 if (escalationWorkFlowDetail != null)
                 {
                     string subject = "", loadDetail = "";
-                    PI_NotificationDefinition notificationDefinition = new PI_NotificationDefinition();
                     UserItemDetails userItemDetailsTO = new UserItemDetails();
                     UserItemDetails userItemDetailsCC = new UserItemDetails ();
                     string NotificationType = "TASK_NOTIFICATION";
@@ -41,15 +40,13 @@ namespace PI.EscalationBusiness
                         using (pidevEntities pideventities = new pidevEntities())
                         {
                             EmailBusiness emailBusiness = new EmailBusiness();
-                            string AllocatorName = "";
-                            string inspectionDate = "";
-                            AllocatorName = pideventities.CH_tblEmployeeBasics.Where(a => a.EmployeeId == escalationExecutionDetail.AllocatorID)
+                            string AllocatorName = pideventities.CH_tblEmployeeBasics.Where(a => a.EmployeeId == escalationExecutionDetail.AllocatorID)
                                 .Select(a => a.EmployeeName).FirstOrDefault();
-                            inspectionDate = escalationExecutionDetail.TaskCreatedDate.ToString();
-                            string[] result = emailBusiness.SendEscalationWorkflowStatusNotification(Convert.ToInt32(escalationExecutionDetail.ClientId),
+                            string inspectionDate = escalationExecutionDetail.TaskCreatedDate.ToString();
+                            string[] result = emailBusiness.SendEscalationWorkflowStatusNotification(escalationExecutionDetail.ClientId,
                             escalationExecutionDetail.ProjectName,
                             0,
-                            Convert.ToInt32(escalationExecutionDetail.ProductID), escalationExecutionDetail.TaskTitle,
+                            escalationExecutionDetail.ProductID, escalationExecutionDetail.TaskTitle,
                             Convert.ToString(escalationExecutionDetail.DueDate), subject, escalationExecutionDetail.StatusType, mailTemplate,
                             isInspection, AllocatorName, inspectionDate, loadDetail);
                             // Its result is not used. It runs with group id 0 and the first
@@ -87,7 +84,7 @@ namespace PI.EscalationBusiness
                                 {
                                     // isSuccess reflects only the last save, so an earlier failure
                                     // is hidden if the last user succeeds.
-                                    isSuccess = SaveNotification(result, escalationExecutionDetail, Convert.ToInt32(UserIds[j]), "Task ESCALATION");
+                                    isSuccess = SaveNotification(result, escalationExecutionDetail, UserIds[j], "Task ESCALATION");
                                 }
                             }
                         }
@@ -112,14 +109,13 @@ namespace PI.EscalationBusiness
             {
                 if (escalationExecutionDetail != null)
                 {
-                    Notification notification = new Notification();
                     // A null first element means the status notification produced no content, so
                     // nothing is saved and false is returned.
                     if (result[0] != null)
                     {
                         isSuccess = BLPushNotification.SavePushNotification(result, escalationExecutionDetail.businessVerticalId,
-                            Convert.ToInt32(escalationExecutionDetail.AgendamentorId_CH_tblAgendamentor),
-                            escalationExecutionDetail.EntityId_PI_Entity, Convert.ToInt32(escalationExecutionDetail.ProjectId), userID, Convert.ToInt64(escalationExecutionDetail.ProductID),
+                            escalationExecutionDetail.AgendamentorId_CH_tblAgendamentor,
+                            escalationExecutionDetail.EntityId_PI_Entity, escalationExecutionDetail.ProjectId, userID, escalationExecutionDetail.ProductID,
                             NotificationCode, "U", escalationExecutionDetail.ID_PI_BPMDefinitionActivites, escalationExecutionDetail.ID_PI_BPMDefinitionActivites,
                             inspectionType);
                     }
@@ -173,7 +169,7 @@ namespace PI.EscalationBusiness
                                 }
                                 // When the current step is the last one, or not found, no next
                                 // step is chosen and the execution is closed below.
-                                if (value && i < i + 1 && i + 1 != escalationWorkFlowDetails.Count)
+                                if (value && i + 1 != escalationWorkFlowDetails.Count)
                                 {
                                     isNextDetailInWorkFlow = true;
                                     escalationWorkFlowDetail = escalationWorkFlowDetails[i + 1];
@@ -222,8 +218,6 @@ namespace PI.EscalationBusiness
             {
                 if (escalationExecution != null)
                 {
-                    List<PI_EscalationWorkFlowDetails> escalationWorkFlowDetails = new List<PI_EscalationWorkFlowDetails>();
-                    PI_EscalationWorkFlowDetails escalationWorkFlowDetail = new PI_EscalationWorkFlowDetails();
                     // If no weekday rule sets it, the weekly alert defaults to one week ahead.
                     int days = 7;
                     escalationExecution.ActionDate = DateTime.Now;
@@ -334,8 +328,7 @@ namespace PI.EscalationBusiness
             EscalationWorkFlowDetail escalationWorkFlowDetails = null;
             try
             {
-                DataTable dtVale = new DataTable();
-                dtVale = loData.GetEscalationWorkFlowDetails(escalationWorkflowID, escalationWorkflowDetailsID);
+                DataTable dtVale = loData.GetEscalationWorkFlowDetails(escalationWorkflowID, escalationWorkflowDetailsID);
                 escalationWorkFlowDetails = new EscalationWorkFlowDetail();
                 // Every row of the table describes the same step. Scalar fields come from the
                 // first row, and NotificationType collects the value from every row.
@@ -350,7 +343,7 @@ namespace PI.EscalationBusiness
                                                  Recipient = item.Field<string>("Recipient"),
                                                  RecipientType = item.Field<string>("RecipientType"),
                                                  NotificationType = (from r in dtVale.AsEnumerable() select r.Field<string>("NotificationType")).ToArray()
-                                             }).AsQueryable().FirstOrDefault();
+                                             }).FirstOrDefault();
             }
             catch (Exception ex)
             {
@@ -363,9 +356,7 @@ namespace PI.EscalationBusiness
             List<EscalationWorkFlowDetail> escalationWorkFlowDetails = new List<EscalationWorkFlowDetail>();
             try
             {
-                DataTable dtVale = new DataTable();
-                
-                dtVale = loData.GetEscalationWorkFlowDetails(escalationWorkflowID, escalationWorkflowDetailsID);
+                DataTable dtVale = loData.GetEscalationWorkFlowDetails(escalationWorkflowID, escalationWorkflowDetailsID);
                 escalationWorkFlowDetails = dtVale.AsEnumerable().Select(item => new EscalationWorkFlowDetail()
                 {
                     ID_PI_UserGroup = item.Field<long?>("ID_PI_UserGroup"),
@@ -410,7 +401,6 @@ namespace PI.EscalationBusiness
                     // which callers treat as "no template".
                     if (emailTemplateId != 0)
                     {
-                        var emailBusiness = new EmailBusiness();
                         mailTemplate = new PI_EmailTemplate()
                         {
 
@@ -526,13 +516,11 @@ namespace PI.EscalationBusiness
                                 // x now points at the spare last slot, so the configured address
                                 // never overwrites a real employee's entry.
                                 userItemDetails.emailIDs[x] = EmailId;
-                                string customRecipent = "";
-                                int userID = 0;
                                 // The configured address is looked up among employees so that a
                                 // known person is shown by name and gets a user id. Otherwise only
                                 // the greeting is set, and the id slot keeps its default 0.
-                                customRecipent = pidev.CH_tblEmployeeBasics.Where(a => a.EmailId.Equals(EmailId)).Select(a => a.EmployeeName).FirstOrDefault();
-                                userID = pidev.CH_tblEmployeeBasics.Where(a => a.EmailId.Equals(EmailId)).Select(a => a.EmployeeId).FirstOrDefault();
+                                string customRecipent = pidev.CH_tblEmployeeBasics.Where(a => a.EmailId.Equals(EmailId)).Select(a => a.EmployeeName).FirstOrDefault();
+                                int userID = pidev.CH_tblEmployeeBasics.Where(a => a.EmailId.Equals(EmailId)).Select(a => a.EmployeeId).FirstOrDefault();
                                 if (!String.IsNullOrEmpty(customRecipent) && userID > 0)
                                 {
                                     userItemDetails.userNames[x] = customRecipent;

@@ -126,12 +126,9 @@ namespace PI.EscalationBusiness
                             // sum of (count + 1) over all blocks.
                             if (details.emailIDs != null)
                             {
-                                var strEmailIds = new List<string>(details.emailIDs.Concat(emailIds));
-                                details.emailIDs = strEmailIds.ToArray();
-                                var strUserNames = new List<string>(details.userNames.Concat(userNames));
-                                details.userNames = strUserNames.ToArray();
-                                var strUserIds = new List<int>(details.UserIds.Concat(UserIds));
-                                details.UserIds = strUserIds.ToArray();
+                                details.emailIDs = details.emailIDs.Concat(emailIds).ToArray();
+                                details.userNames = details.userNames.Concat(userNames).ToArray();
+                                details.UserIds = details.UserIds.Concat(UserIds).ToArray();
                             }
                             else
                             {
@@ -150,13 +147,11 @@ namespace PI.EscalationBusiness
                                 {
                                     i -= 1;
                                     details.emailIDs[i] = EmailId;
-                                    string Username = "";
-                                    int UserIds1 = 0;
                                     // The name and id are looked up by address. The fallback is
                                     // used when either lookup finds nothing, and in that case
                                     // UserIds keeps 0 for this slot.
-                                    Username = context.CH_tblEmployeeBasics.Where(a => a.EmailId.Equals(EmailId)).Select(a => a.EmployeeName).FirstOrDefault();
-                                    UserIds1 = context.CH_tblEmployeeBasics.Where(a => a.EmailId.Equals(EmailId)).Select(a => a.EmployeeId).FirstOrDefault();
+                                    string Username = context.CH_tblEmployeeBasics.Where(a => a.EmailId.Equals(EmailId)).Select(a => a.EmployeeName).FirstOrDefault();
+                                    int UserIds1 = context.CH_tblEmployeeBasics.Where(a => a.EmailId.Equals(EmailId)).Select(a => a.EmployeeId).FirstOrDefault();
                                     if ((!string.IsNullOrEmpty(Username)) && UserIds1 > 0)
                                     {
                                         details.userNames[i] = Username;

@@ -28,7 +28,6 @@ namespace PI.EscalationBusiness
             List<EscalationExecution> l_EscalationExecution = new List<EscalationExecution>();
             try
             {
-                DataTable dt_EscalationExecuition = new DataTable();
                 // Any failure while reading or mapping is logged and swallowed. The caller then
                 // gets an empty list, or the list as it stood before the failure, and the run
                 // simply processes nothing.
@@ -38,9 +37,9 @@ namespace PI.EscalationBusiness
                        {
                            ID = item.Field<long>("ID"),
                            ID_TM_Task = item.Field<Nullable<long>>("ID_TM_Task"),
-                           ProjectID_CH_tblProjectBasics = item.Field<Nullable<int>>("ProjectID_CH_tblProjectBasics") != null ? (Nullable<long>)item.Field<Nullable<int>>("ProjectID_CH_tblProjectBasics") : null,
+                           ProjectID_CH_tblProjectBasics = item.Field<Nullable<int>>("ProjectID_CH_tblProjectBasics"),
                            ID_PI_Documents = item.Field<Nullable<Guid>>("ID_PI_Documents") != null ? item.Field<Nullable<Guid>>("ID_PI_Documents").ToString() : "",
-                           AlertDate = (Nullable<DateTime>)item.Field<DateTime>("AlertDate"),
+                           AlertDate = item.Field<DateTime>("AlertDate"),
                            ID_PI_EscalationWorkFlowDetails = item.Field<Nullable<long>>("ID_PI_EscalationWorkFlowDetails"),
                            IsRecurrent = item.Field<Nullable<bool>>("IsRecurrent") != null ? item.Field<Nullable<bool>>("IsRecurrent") : false,
                            ActionDate = item.Field<Nullable<DateTime>>("ActionDate"),
@@ -86,8 +85,7 @@ namespace PI.EscalationBusiness
             bool isSendExecuted = false;
             try
             {
-                List<EscalationExecution> l_EscalationExecution = new List<EscalationExecution>();
-                l_EscalationExecution = GetAllEscalationExecution();
+                List<EscalationExecution> l_EscalationExecution = GetAllEscalationExecution();
                 for (int i = 0; i < l_EscalationExecution.Count; i++)
                 {   
                     // Entries are not routed exclusively. One entry can pass through several of
@@ -176,11 +174,7 @@ namespace PI.EscalationBusiness
             bool isSendExecuted = false;
             try
             {
-                DataTable dtVale = new DataTable();
-                DataTable dt = new DataTable();
-                dtVale = loData.GetEscalationExecutionItem(escalationExecution.ID_TM_Task.Value);
-                EscalationExecutionDetail escalation = new EscalationExecutionDetail();
-                List<EscalationAudience> excalationUserGroup = new List<EscalationAudience>();
+                DataTable dtVale = loData.GetEscalationExecutionItem(escalationExecution.ID_TM_Task.Value);
                 // The task or NC escalation only runs when the checklist rule says it is required
                 // for this workflow detail and task. Otherwise nothing is sent and the entry is
                 // left untouched.
@@ -189,7 +183,7 @@ namespace PI.EscalationBusiness
                     // Only the first task row is used. The nullable fields used later with .Value,
                     // the NC workflow ID among them, must be present, or the catch below logs the
                     // failure and returns false.
-                    escalation = dtVale.AsEnumerable().Select(item => new EscalationExecutionDetail
+                    EscalationExecutionDetail escalation = dtVale.AsEnumerable().Select(item => new EscalationExecutionDetail
                     {
                         ID_TM_Task = item.Field<long>("ID_TM_Task"),
                         TaskTitle = item.Field<string>("TaskTitle"),
@@ -211,11 +205,9 @@ namespace PI.EscalationBusiness
                     }).FirstOrDefault();
                     if (escalation != null)
                     {
-                        dtVale = new DataTable();
                         dtVale = loData.GetEscalationWorkFlowDetails(escalation.ID_PI_EscalationNCWorkFlow.Value, escalationExecution.ID_PI_EscalationWorkFlowDetails.Value);
                         DataTable dtExcalationAundiance = loData.GetEscalationWorkFlowDetailsAndAudiences(escalation.ID_PI_EscalationNCWorkFlow.Value, escalationExecution.ID_PI_EscalationWorkFlowDetails.Value);
-                        EscalationWorkFlowDetail escalationWorkFlowDetal = new EscalationWorkFlowDetail();
-                        excalationUserGroup = dtExcalationAundiance.AsEnumerable().Select(item => new EscalationAudience
+                        List<EscalationAudience> excalationUserGroup = dtExcalationAundiance.AsEnumerable().Select(item => new EscalationAudience
                         {
                             Recipient = item.Field<string>("Recipient"),
                             EmailId = item.Field<string>("EmailId"),
@@ -225,7 +217,7 @@ namespace PI.EscalationBusiness
                         // Every notification type row of the workflow detail is collected into one
                         // array on a single detail object. The other fields come from the first
                         // row.
-                        escalationWorkFlowDetal = dtVale.AsEnumerable().Select(item => new EscalationWorkFlowDetail
+                        EscalationWorkFlowDetail escalationWorkFlowDetal = dtVale.AsEnumerable().Select(item => new EscalationWorkFlowDetail
                         {
                             EmailId = item.Field<string>("EmailId"),
                             EmailTemplates = item.Field<Nullable<long>>("ID_PI_EmailTemplates"),
@@ -262,8 +254,7 @@ namespace PI.EscalationBusiness
                 DLADOConnection loData1 = new DLADOConnection();
 
                 DataTable dtVale = loData1.GetProjectNewStatusByProjectId(escalationExecution.ProjectID_CH_tblProjectBasics.GetValueOrDefault(0));
-                CH_tblProjectBasics ProjectDetails = new CH_tblProjectBasics();
-                ProjectDetails = dtVale.AsEnumerable().Select(item => new CH_tblProjectBasics
+                CH_tblProjectBasics ProjectDetails = dtVale.AsEnumerable().Select(item => new CH_tblProjectBasics
                 {
                     ProjectId = item.Field<int>("ProjectId"),
                     ClientId = item.Field<int>("ClientId"),
@@ -278,16 +269,14 @@ namespace PI.EscalationBusiness
                 if (ProjectDetails != null && ProjectDetails.StatusID_PI_StatusInformation != null && ProjectDetails.StatusID_PI_StatusInformation == (int)EntityExecutionStatus.Pending)
                 {  
                     DataTable dt_EscalationActivity = loData1.GetEscalationExecutionById(escalationExecution.ID);
-                    EscalationExecutionDetail escalation = new EscalationExecutionDetail();
-                    escalation = dt_EscalationActivity.AsEnumerable().Select(item => new EscalationExecutionDetail
+                    EscalationExecutionDetail escalation = dt_EscalationActivity.AsEnumerable().Select(item => new EscalationExecutionDetail
                     {
                         ProductID = item.Field<int>("ProductId"),
                         ClientId = item.Field<int>("ClientId"),
                         EscaltionWorkflowDetailID = item.Field<long>("ID_PI_EscalationWorkFlowDetails")
                     }).FirstOrDefault();
 
-                    List<EscalationWorkFlowDetail> excalationUserGroup = new List<EscalationWorkFlowDetail>();
-                    excalationUserGroup = loData1.GetEscalationWorkFlowDetailsAndAudiences(escalationExecution.ID_PI_EscalationWorkFlow, escalationExecution.ID_PI_EscalationWorkFlowDetails.Value)
+                    List<EscalationWorkFlowDetail> excalationUserGroup = loData1.GetEscalationWorkFlowDetailsAndAudiences(escalationExecution.ID_PI_EscalationWorkFlow, escalationExecution.ID_PI_EscalationWorkFlowDetails.Value)
                         .AsEnumerable()
                         .Select(item => new EscalationWorkFlowDetail
                         {
@@ -297,8 +286,7 @@ namespace PI.EscalationBusiness
                             ID = item.Field<long>("ID"),
                             RecipientType = item.Field<string>("RecipientType")
                         }).ToList();
-                    List<EscalationNotificationDetails> notificationTemplate = new List<EscalationNotificationDetails>();
-                    notificationTemplate = getNotificationSummerizedTemplate(escalation.EscaltionWorkflowDetailID);
+                    List<EscalationNotificationDetails> notificationTemplate = getNotificationSummerizedTemplate(escalation.EscaltionWorkflowDetailID);
                     if (notificationTemplate.Count > 0)
                     {
                         UserItemDetails userItemDetailsTo = new UserItemDetails();
@@ -341,7 +329,7 @@ namespace PI.EscalationBusiness
                             string InspsectionMAilTemplate = loData1.InspectionEscalationMail(ProjectDetails.ProjectId);
                             // Only the first summarized template configured for the workflow is
                             // used.
-                            long MailId = loEmailBusiness.SendInspectionEscalationEmail(strTo, strCC, Convert.ToInt32(escalation.ClientId), ProjectDetails.ProjectCode, ProjectDetails.PIServiceTypeID.GetValueOrDefault(), InspsectionMAilTemplate, notificationTemplate[0].ID_PI_EmailTemplate);
+                            long MailId = loEmailBusiness.SendInspectionEscalationEmail(strTo, strCC, escalation.ClientId, ProjectDetails.ProjectCode, ProjectDetails.PIServiceTypeID.GetValueOrDefault(), InspsectionMAilTemplate, notificationTemplate[0].ID_PI_EmailTemplate);
                             if (MailId > 0)
                             {
                                 isSendExecuted = true;
@@ -384,11 +372,8 @@ namespace PI.EscalationBusiness
             {
                 DLADOConnection loData = new DLADOConnection();
 
-                DataTable dt_EscalationActivity = new DataTable();
-
-                dt_EscalationActivity = loData.GetSummarizedEscalationExecutionItem(escalationExecution.ID);
-                List<EscalationExecutionDetail> ListEscalation = new List<EscalationExecutionDetail>();
-                ListEscalation = dt_EscalationActivity.AsEnumerable()
+                DataTable dt_EscalationActivity = loData.GetSummarizedEscalationExecutionItem(escalationExecution.ID);
+                List<EscalationExecutionDetail> ListEscalation = dt_EscalationActivity.AsEnumerable()
                     .Select(item => new EscalationExecutionDetail
                     {
                         ProductID = item.Field<int>("ProductId"),
@@ -398,8 +383,7 @@ namespace PI.EscalationBusiness
                         EscaltionWorkflowDetailID = item.Field<long>("ID_PI_EscalationWorkFlowDetails")
                     }).ToList();
 
-                List<EscalationWorkFlowDetail> excalationUserGroup = new List<EscalationWorkFlowDetail>();
-                excalationUserGroup = loData.GetEscalationWorkFlowDetailsAndAudiences(escalationExecution.ID_PI_EscalationWorkFlow, escalationExecution.ID_PI_EscalationWorkFlowDetails.Value)
+                List<EscalationWorkFlowDetail> excalationUserGroup = loData.GetEscalationWorkFlowDetailsAndAudiences(escalationExecution.ID_PI_EscalationWorkFlow, escalationExecution.ID_PI_EscalationWorkFlowDetails.Value)
                     .AsEnumerable()
                     .Select(item => new EscalationWorkFlowDetail
                     {

@@ -17,12 +17,10 @@ namespace PI.EscalationBusiness
         /// </summary>
         public List<EscalationWorkFlow> GetAllEscalationWorkFlow(int clientID, int languageID, int verticalId, int loginUserID, string filterText, int jtPageSize, int jtStartIndex, ref long recordCount)
         {
-            List<EscalationWorkFlow> Escalation = new List<EscalationWorkFlow>();
             try
             {
                 DLADOConnection loData = new DLADOConnection();
-                DataTable dtVale = new DataTable();
-                dtVale = loData.GetAllEscalationWorkFlow( clientID,  languageID,  verticalId,  loginUserID,  filterText,  jtPageSize,  jtStartIndex, ref  recordCount);
+                DataTable dtVale = loData.GetAllEscalationWorkFlow( clientID,  languageID,  verticalId,  loginUserID,  filterText,  jtPageSize,  jtStartIndex, ref  recordCount);
                 return (from item in dtVale.AsEnumerable()
                         select new EscalationWorkFlow
                         {
@@ -55,8 +53,7 @@ namespace PI.EscalationBusiness
             try
             {
                 DLADOConnection loData = new DLADOConnection();
-                DataTable dtVale = new DataTable();
-                dtVale = loData.GetEscalationWorkFlow(escalationWorkflowID);
+                DataTable dtVale = loData.GetEscalationWorkFlow(escalationWorkflowID);
                 return (from item in dtVale.AsEnumerable()
                         select new EscalationWorkFlow
                         {
@@ -95,13 +92,9 @@ namespace PI.EscalationBusiness
             {
                 DLADOConnection loData = new DLADOConnection();
 
-                DataTable dtVale = new DataTable();
-
-                BLEscalationWorkFlow blEscalationWorkflow = new BLEscalationWorkFlow();
-
                 if (objEscalationWorkFlowData.ID > 0)
                 {
-                    var existingWorkflow = blEscalationWorkflow.GetEscalationWorkflow(objEscalationWorkFlowData.ID);
+                    var existingWorkflow = GetEscalationWorkflow(objEscalationWorkFlowData.ID);
                     objEscalationWorkFlowData.CreationDate = existingWorkflow.CreationDate;
                     objEscalationWorkFlowData.CreatorUserId = existingWorkflow.CreatorUserId;
                 }
@@ -143,15 +136,12 @@ namespace PI.EscalationBusiness
         /// </summary>
         public List<EscalationWorkFlow> GetAllEscalationWorkFlow(int clientId)
         {
-            List<EscalationWorkFlow> EscalationWorkflow = new List<EscalationWorkFlow>();
             List<EscalationWorkFlow> entity = new List<EscalationWorkFlow>();
 
             try
             {
                 DLADOConnection loData = new DLADOConnection();
-                DataTable dtVale = new DataTable();
-
-                dtVale = loData.GetAllEscalationWorkFlow(clientId);
+                DataTable dtVale = loData.GetAllEscalationWorkFlow(clientId);
                 if (dtVale.Rows.Count >= 1)
                 {
                     return (from item in dtVale.AsEnumerable()

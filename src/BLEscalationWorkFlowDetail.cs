@@ -29,13 +29,9 @@ namespace PI.EscalationBusiness
             {
                 EscalationADOConnection loData = new EscalationADOConnection();
 
-                DataTable dtVale = new DataTable();
-
-                BLEscalationWorkFlowDetail blWorkFlowDetail = new BLEscalationWorkFlowDetail();
-                
                 if (objEscalationWorkFlowDetailData.ID > 0)
                 {
-                    var existingWorkflow = blWorkFlowDetail.GetEscalationWorkflowDetailsById(objEscalationWorkFlowDetailData.ID);
+                    var existingWorkflow = GetEscalationWorkflowDetailsById(objEscalationWorkFlowDetailData.ID);
                     objEscalationWorkFlowDetailData.CreationDate = existingWorkflow.CreationDate;
                     objEscalationWorkFlowDetailData.CreatorUserId = existingWorkflow.CreatorUserId;
                 }
@@ -58,8 +54,7 @@ namespace PI.EscalationBusiness
             try
             {
                 DLADOConnection loData = new DLADOConnection();
-                DataTable dtVale = new DataTable();
-                dtVale = loData.GetEscalationWorkflowDetailsById(escalationWorkFlowDetailId);
+                DataTable dtVale = loData.GetEscalationWorkflowDetailsById(escalationWorkFlowDetailId);
                 // The query returns one row per notification type for the step. The scalar fields
                 // are taken from the first row, and NotificationType collects the type from every
                 // row. When there are no rows, the result is null.
@@ -99,8 +94,7 @@ namespace PI.EscalationBusiness
             try
             {
                 DLADOConnection loData = new DLADOConnection();
-                DataTable dtVale = new DataTable();
-                dtVale = loData.GetAllEscalationWorkflowDetails(escalationWorkFlowID);
+                DataTable dtVale = loData.GetAllEscalationWorkflowDetails(escalationWorkFlowID);
                 if (dtVale.Rows.Count >= 1)
                 {
                     var userDetails = (from item in dtVale.AsEnumerable()
@@ -154,8 +148,6 @@ namespace PI.EscalationBusiness
             try
             {
                 DLADOConnection loData = new DLADOConnection();
-
-                DataTable dtVale = new DataTable();
 
                 if (objEscalationNotificationType.ID > 0)
                 {

@@ -25,7 +25,6 @@ namespace PI.Data
         public DbSet<PI_SUPERVISORMAPPING> PI_SUPERVISORMAPPING { get; set; }
         public DbSet<BUSINESSVERTICALS> BUSINESSVERTICALS { get; set; }
         public DbSet<PI_EntityProduct> PI_EntityProduct { get; set; }
-        public DbSet<PI_EmployeeUserGroups> PI_EmployeeUserGroups { get; set; }
         public DbSet<PI_EmailTemplates> PI_EmailTemplates { get; set; }
         public DbSet<PI_MailType> PI_MailType { get; set; }
         public DbSet<PI_Resources> PI_Resources { get; set; }
@@ -40,7 +39,6 @@ namespace PI.Data
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
             modelBuilder.Entity<PI_EntityProduct>().HasNoKey();
-            modelBuilder.Entity<PI_EmployeeUserGroups>().HasNoKey();
         }
     }
 
@@ -135,12 +133,6 @@ namespace PI.Data
         public int PIServiceTypeId_PI_TblMasterServiceType { get; set; }
     }
 
-    public class PI_EmployeeUserGroups
-    {
-        public long ID_PI_UserGroup { get; set; }
-        public int EmployeeId_CH_tblEmployeeBasics { get; set; }
-    }
-
     /// <summary>
     /// The stored templates; the columns are those of CH.Data.PI_EmailTemplate.
     /// </summary>
@@ -199,9 +191,5 @@ namespace PI.Data
         public long ID_PI_BPMDefinitionActivites { get; set; }
         public long ID_PI_BPMActivitiesExecution { get; set; }
         public DateTime CreationDate { get; set; }
-    }
-
-    public class PI_NotificationDefinition
-    {
     }
 }
