@@ -41,11 +41,11 @@ namespace PI.EscalationBusiness
                 string To = "";
                 string CC = "";
                 string Link = "";
-                long CompilentEMailid = 0;
-                long ApprovedEMailid = 0;
-                string ApprovedMail = "";
-                bool compilent = false;
-                bool approved = false;
+                long mailTemplateId = 0;
+                long pushTemplateId = 0;
+                string creationMailContent = "";
+                bool isMailEnabled = false;
+                bool isPushEnabled = false;
 
                 Logger.TraceLog("Event Start Email Sending from Inspection ", "");
                 // IsEscalationEnable decides the whole path. When it returns false, nothing is
@@ -62,14 +62,14 @@ namespace PI.EscalationBusiness
                     {
                         if (notidetails[notif].Notificationcode == "EML")
                         {
-                            compilent = true;
-                            CompilentEMailid = notidetails[notif].ID_PI_EmailTemplate;
+                            isMailEnabled = true;
+                            mailTemplateId = notidetails[notif].ID_PI_EmailTemplate;
                         }
 
                         if (notidetails[notif].Notificationcode == "PSH")
                         {
-                            approved = true;
-                            ApprovedEMailid = notidetails[notif].ID_PI_EmailTemplate;
+                            isPushEnabled = true;
+                            pushTemplateId = notidetails[notif].ID_PI_EmailTemplate;
                         }
                     }
                     // Later code reads template[0] without checking the count. An empty list
@@ -136,9 +136,9 @@ namespace PI.EscalationBusiness
                             Link = System.Configuration.ConfigurationManager.AppSettings["WEBUrl"] + "Login?UniqueId=" + AuditGuid;
                             if (lstwork != null)
                             {
-                                // ApprovedMail is fetched again on every pass, and only the last
-                                // value reaches the mail.
-                                ApprovedMail = loData.BPMCreationMail(ProjectId);
+                                // creationMailContent is fetched again on every pass, and only the
+                                // last value reaches the mail.
+                                creationMailContent = loData.BPMCreationMail(ProjectId);
                                 if (lstwork[i].Recipient == Recipient.User.ToString())
                                 {
                                     // The creator's address is added to UserMail with a leading
@@ -325,33 +325,33 @@ namespace PI.EscalationBusiness
                         // Pushes are sent inside the recipient loop, once for the step's "PSH" row,
                         // and only for that row's recipient kind. They need an active activity of
                         // the project (lstBPMS[0]); without one no push is sent.
-                        if (approved && lstBPMS.Count > 0 && lstwork[i].NotificationTypeInspection == "PSH")
+                        if (isPushEnabled && lstBPMS.Count > 0 && lstwork[i].NotificationTypeInspection == "PSH")
                         {
                             using (pidevEntities _dbContext = new pidevEntities())
                             {
                                 if (lstwork != null)
                                 {
-                                    string BPMdeatils = "";
+                                    string activityStartDate = "";
                                     if (BPMActivityID != 0)
                                     {
                                         // Min over StartDate is null if no active activity matches,
                                         // and the date is then left empty. The format "dd/M/yyyy"
                                         // pads the day but not the month, so day 5 of month 3
                                         // prints as "05/3/" followed by the four-digit year.
-                                        BPMdeatils = _dbContext.PI_BPMActivitiesExecution.Where(a => a.ProjectId_CH_tblProjectBasics == ProjectId && a.Type == "T" && a.Active == true && a.ID == BPMActivityID).Select(a => (DateTime?)a.StartDate).Min()?.ToString("dd/M/yyyy", CultureInfo.InvariantCulture);
+                                        activityStartDate = _dbContext.PI_BPMActivitiesExecution.Where(a => a.ProjectId_CH_tblProjectBasics == ProjectId && a.Type == "T" && a.Active == true && a.ID == BPMActivityID).Select(a => (DateTime?)a.StartDate).Min()?.ToString("dd/M/yyyy", CultureInfo.InvariantCulture);
                                     }
                                     else
                                     {
-                                        BPMdeatils = _dbContext.PI_BPMActivitiesExecution.Where(a => a.ProjectId_CH_tblProjectBasics == ProjectId && a.Type == "T" && a.Active == true).Select(a => (DateTime?)a.StartDate).Min()?.ToString("dd/M/yyyy", CultureInfo.InvariantCulture);
+                                        activityStartDate = _dbContext.PI_BPMActivitiesExecution.Where(a => a.ProjectId_CH_tblProjectBasics == ProjectId && a.Type == "T" && a.Active == true).Select(a => (DateTime?)a.StartDate).Min()?.ToString("dd/M/yyyy", CultureInfo.InvariantCulture);
                                     }
 
                                     var clientId = template[0].clientId;
                                     // This business-vertical id is sent with every push. If the
                                     // client has none, it is 0.
-                                    long ClientBasic = _dbContext.BUSINESSVERTICALS.Where(a => a.ID_CLIENTBASIC == clientId).Select(a => a.ID).FirstOrDefault();
+                                    long businessVerticalId = _dbContext.BUSINESSVERTICALS.Where(a => a.ID_CLIENTBASIC == clientId).Select(a => a.ID).FirstOrDefault();
                                     // The notification content is created once per workflow row.
-                                    // idsArr is passed on to each push below.
-                                    string[] idsArr = email.SendEscalationNotification(template[0].clientId, template[0].ProjectCode, template[0].AgendamentorId, 0, "", template[0].ChecklistName, BPMdeatils, template[0].EstablishmentName, template[0].EntityName, ApprovedEMailid);
+                                    // notificationContent is passed on to each push below.
+                                    string[] notificationContent = email.SendEscalationNotification(template[0].clientId, template[0].ProjectCode, template[0].AgendamentorId, 0, "", template[0].ChecklistName, activityStartDate, template[0].EstablishmentName, template[0].EntityName, pushTemplateId);
 
                                     if (lstwork[i].Recipient == Recipient.Manager.ToString())
                                     {
@@ -360,8 +360,8 @@ namespace PI.EscalationBusiness
                                             // The Manager and Supervisor pushes are skipped when
                                             // the first id is null. The User and user-group pushes
                                             // are not checked this way.
-                                            if (idsArr[0] != null)
-                                                BLPushNotification.SavePushNotification(idsArr, ClientBasic, lstBPMS[0].AgendamentorId_CH_tblagendamentor, template[0].EntityID, ProjectId, lstBPM[x].EmployeeId_CH_tblEmployeeBasics.Value, template[0].ProductId, "INS", "U", lstBPM[x].ID_PI_BPMDefinitionActivites, lstBPM[x].ID, "INSCRE");
+                                            if (notificationContent[0] != null)
+                                                BLPushNotification.SavePushNotification(notificationContent, businessVerticalId, lstBPMS[0].AgendamentorId_CH_tblagendamentor, template[0].EntityID, ProjectId, lstBPM[x].EmployeeId_CH_tblEmployeeBasics.Value, template[0].ProductId, "INS", "U", lstBPM[x].ID_PI_BPMDefinitionActivites, lstBPM[x].ID, "INSCRE");
                                         }
 
                                     }
@@ -371,14 +371,14 @@ namespace PI.EscalationBusiness
                                         {
                                             // The push climbs the supervisor chain to the level
                                             // that receives the mail. An unmapped employee gets 0.
-                                            int Supeg = lstBPM[n].EmployeeId_CH_tblEmployeeBasics.Value;
+                                            int supervisorId = lstBPM[n].EmployeeId_CH_tblEmployeeBasics.Value;
                                             for (int e = 1; e <= lstwork[i].ImmediateSupervisorLevel; e++)
                                             {
-                                                Supeg = _dbContext.PI_SUPERVISORMAPPING.Where(a => a.EmployeeId_CH_tblEmployeeBasics == Supeg).Select(a => a.ImmediateSupervisorID).FirstOrDefault();
+                                                supervisorId = _dbContext.PI_SUPERVISORMAPPING.Where(a => a.EmployeeId_CH_tblEmployeeBasics == supervisorId).Select(a => a.ImmediateSupervisorID).FirstOrDefault();
                                             }
 
-                                            if (idsArr[0] != null)
-                                                BLPushNotification.SavePushNotification(idsArr, ClientBasic, lstBPMS[0].AgendamentorId_CH_tblagendamentor, template[0].EntityID, ProjectId, Supeg, template[0].ProductId, "INS", "U", lstBPM[n].ID_PI_BPMDefinitionActivites, lstBPM[n].ID, "INSCRE");
+                                            if (notificationContent[0] != null)
+                                                BLPushNotification.SavePushNotification(notificationContent, businessVerticalId, lstBPMS[0].AgendamentorId_CH_tblagendamentor, template[0].EntityID, ProjectId, supervisorId, template[0].ProductId, "INS", "U", lstBPM[n].ID_PI_BPMDefinitionActivites, lstBPM[n].ID, "INSCRE");
                                         }
                                     }
 
@@ -387,7 +387,7 @@ namespace PI.EscalationBusiness
                                         // creatorUSerID.Value throws if the project has no
                                         // creator, since FirstOrDefault gives null for a missing
                                         // project row.
-                                        BLPushNotification.SavePushNotification(idsArr, ClientBasic, lstBPMS[0].AgendamentorId_CH_tblagendamentor, template[0].EntityID, ProjectId, creatorUSerID.Value, template[0].ProductId, "INS", "U", lstBPMS[0].ID_PI_BPMDefinitionActivites, lstBPMS[0].ID, "INSCRE");
+                                        BLPushNotification.SavePushNotification(notificationContent, businessVerticalId, lstBPMS[0].AgendamentorId_CH_tblagendamentor, template[0].EntityID, ProjectId, creatorUSerID.Value, template[0].ProductId, "INS", "U", lstBPMS[0].ID_PI_BPMDefinitionActivites, lstBPMS[0].ID, "INSCRE");
                                     }
                                     if (lstwork[i].ID_PI_UserGroup != null)
                                     {
@@ -410,7 +410,7 @@ namespace PI.EscalationBusiness
                                             }
                                             for (int b = 0; b < lstEmp.Count; b++)
                                             {
-                                                BLPushNotification.SavePushNotification(idsArr, ClientBasic, lstBPMS[0].AgendamentorId_CH_tblagendamentor, template[0].EntityID, ProjectId, lstEmp[b].EmployeeId, template[0].ProductId, "INS", "U", lstBPMS[0].ID_PI_BPMDefinitionActivites, lstBPMS[0].ID, "INSCRE");
+                                                BLPushNotification.SavePushNotification(notificationContent, businessVerticalId, lstBPMS[0].AgendamentorId_CH_tblagendamentor, template[0].EntityID, ProjectId, lstEmp[b].EmployeeId, template[0].ProductId, "INS", "U", lstBPMS[0].ID_PI_BPMDefinitionActivites, lstBPMS[0].ID, "INSCRE");
                                             }
                                         }
                                     }
@@ -419,7 +419,7 @@ namespace PI.EscalationBusiness
                         }
                     }
                     
-                    if (compilent)
+                    if (isMailEnabled)
                     {
                         // The configured escalation addresses are added to CC. Rows repeat for
                         // each notification type, so each address is kept once and empty
@@ -430,7 +430,7 @@ namespace PI.EscalationBusiness
                         // The mail id returned here is the value stored by
                         // updateEscalationExecution below. Without the "EML" code it keeps
                         // whatever the execution already held.
-                        escalationExecution.MAIL_ID_tblMail = email.SendEscalationMail(To, CC, template[0].clientId, ProjectId, template[0].ProjectCode, 0, 0, "", ApprovedMail, template[0].ProductName, "", template[0].EstablishmentName, template[0].EntityName, Link, CompilentEMailid);
+                        escalationExecution.MAIL_ID_tblMail = email.SendEscalationMail(To, CC, template[0].clientId, ProjectId, template[0].ProjectCode, 0, 0, "", creationMailContent, template[0].ProductName, "", template[0].EstablishmentName, template[0].EntityName, Link, mailTemplateId);
                         
                     }
 

@@ -284,7 +284,7 @@ namespace PI.EscalationBusiness
                                 List<int> lstids = new List<int>();
                                 //list of all mapped agenda ids
                                 List<int> lstAllIDs = new List<int>();
-                                int intTOEntityID = lstTOUser[intEmailRecipients].EmployeeId;
+                                int toEmployeeId = lstTOUser[intEmailRecipients].EmployeeId;
 
                                 // For each TO and CC pair, the agenda IDs they share are reported
                                 // in one mail addressed to both.
@@ -299,18 +299,18 @@ namespace PI.EscalationBusiness
                                         // Collected so that the IDs already covered by a shared
                                         // mail can be removed from the TO-only mail afterwards.
                                         lstAllIDs.AddRange(listEntityIDs);
-                                        int intCCEntityID = lstCCUser[lscEntityIds].EmployeeId;
-                                        sendEmailTO = loDbContext.CH_tblEmployeeBasics.Where(a => a.EmployeeId == intTOEntityID).Select(a => a.EmailId).FirstOrDefault(); //EmailId
-                                        sendEmailCC = loDbContext.CH_tblEmployeeBasics.Where(a => a.EmployeeId == intCCEntityID).Select(a => a.EmailId).FirstOrDefault();
+                                        int ccEmployeeId = lstCCUser[lscEntityIds].EmployeeId;
+                                        sendEmailTO = loDbContext.CH_tblEmployeeBasics.Where(a => a.EmployeeId == toEmployeeId).Select(a => a.EmailId).FirstOrDefault(); //EmailId
+                                        sendEmailCC = loDbContext.CH_tblEmployeeBasics.Where(a => a.EmployeeId == ccEmployeeId).Select(a => a.EmailId).FirstOrDefault();
 
                                         // The return value is the path of the generated PDF, not
                                         // HTML. It is passed on to the mail sender as the report
                                         // content.
-                                        var strHTMLContent = ViewSummarizedReport(escalationExecutionDetail.ClientId, activityID, escalationExecutionDetail.ProductID, lsEntityIDs, 0, escalationExecutionDetail.NotificationFor, null, lstTOUser[intEmailRecipients].EmployeeId);
+                                        var reportPath = ViewSummarizedReport(escalationExecutionDetail.ClientId, activityID, escalationExecutionDetail.ProductID, lsEntityIDs, 0, escalationExecutionDetail.NotificationFor, null, lstTOUser[intEmailRecipients].EmployeeId);
 
                                         if (sendEmailTO != "")
                                         {
-                                            loBusiness.SendSummarizedEscalationmail(escalationExecutionDetail.ClientId, sendEmailTO, sendEmailCC, emailTemplate, strHTMLContent, "");
+                                            loBusiness.SendSummarizedEscalationmail(escalationExecutionDetail.ClientId, sendEmailTO, sendEmailCC, emailTemplate, reportPath, "");
                                         }
                                     }
 
@@ -320,11 +320,11 @@ namespace PI.EscalationBusiness
                                 if (lstids.Count > 0)
                                 {
                                     lsEntityIDs = string.Join(",",lstids); 
-                                    sendEmailTO = loDbContext.CH_tblEmployeeBasics.Where(a => a.EmployeeId == intTOEntityID).Select(a=>a.EmailId).FirstOrDefault();//EmailId 
-                                    var strHTMLContent = ViewSummarizedReport(escalationExecutionDetail.ClientId, activityID, escalationExecutionDetail.ProductID, lsEntityIDs, 0, escalationExecutionDetail.NotificationFor, null,lstTOUser[intEmailRecipients].EmployeeId);
+                                    sendEmailTO = loDbContext.CH_tblEmployeeBasics.Where(a => a.EmployeeId == toEmployeeId).Select(a=>a.EmailId).FirstOrDefault();//EmailId 
+                                    var reportPath = ViewSummarizedReport(escalationExecutionDetail.ClientId, activityID, escalationExecutionDetail.ProductID, lsEntityIDs, 0, escalationExecutionDetail.NotificationFor, null,lstTOUser[intEmailRecipients].EmployeeId);
                                     if (sendEmailTO != "")
                                     {
-                                        loBusiness.SendSummarizedEscalationmail(escalationExecutionDetail.ClientId, sendEmailTO, "", emailTemplate, strHTMLContent, "");
+                                        loBusiness.SendSummarizedEscalationmail(escalationExecutionDetail.ClientId, sendEmailTO, "", emailTemplate, reportPath, "");
                                     }
                                 } 
                                 // Marked as sent for every TO recipient processed, whether or not
@@ -406,8 +406,8 @@ namespace PI.EscalationBusiness
                 {
                     // An empty entityIds string with a concrete entityId selects the per-entity
                     // report.
-                    var strHTMLContent = ViewSummarizedReport(escalationExecutionDetail.ClientId, activityID, productId.GetValueOrDefault(0), "", entityID.GetValueOrDefault(0), escalationExecutionDetail.NotificationFor, ProcedureName, 0);
-                    if (loBusiness.SendSummarizedEscalationmail(escalationExecutionDetail.ClientId, strSendingemailIds, CCemailID, emailTemplate, strHTMLContent, "") > 0)
+                    var reportPath = ViewSummarizedReport(escalationExecutionDetail.ClientId, activityID, productId.GetValueOrDefault(0), "", entityID.GetValueOrDefault(0), escalationExecutionDetail.NotificationFor, ProcedureName, 0);
+                    if (loBusiness.SendSummarizedEscalationmail(escalationExecutionDetail.ClientId, strSendingemailIds, CCemailID, emailTemplate, reportPath, "") > 0)
                     {
                         IsmailSend = true;
                     }

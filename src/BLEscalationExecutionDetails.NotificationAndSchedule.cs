@@ -156,7 +156,7 @@ namespace PI.EscalationBusiness
                         // step ids.
                         escalationWorkFlowDetails = pidev.PI_EscalationWorkFlowDetails.Where(a => a.ID_PI_EscalationWorkFlow == escalationExecution.ID_PI_EscalationWorkFlow)
                         .OrderBy(a => a.ID).ToList();
-                        bool value = false;
+                        bool currentStepFound = false;
                         if (escalationWorkFlowDetails != null)
                         {
                             for (int i = 0; i < escalationWorkFlowDetails.Count; i++)
@@ -165,11 +165,11 @@ namespace PI.EscalationBusiness
                                 // step in ID order becomes the new current step.
                                 if (escalationWorkFlowDetails[i].ID == escalationExecution.ID_PI_EscalationWorkFlowDetails)
                                 {
-                                    value = true;
+                                    currentStepFound = true;
                                 }
                                 // When the current step is the last one, or not found, no next
                                 // step is chosen and the execution is closed below.
-                                if (value && i + 1 != escalationWorkFlowDetails.Count)
+                                if (currentStepFound && i + 1 != escalationWorkFlowDetails.Count)
                                 {
                                     isNextDetailInWorkFlow = true;
                                     escalationWorkFlowDetail = escalationWorkFlowDetails[i + 1];
@@ -232,7 +232,7 @@ namespace PI.EscalationBusiness
                         // form, Sunday 0 to Saturday 6. Any non-numeric entry throws.
                         string[] arrDays = escalationExecution.NotificationDays.Split(',');
                         int[] arr = { 0, 1, 2, 3, 4, 5, 6 };
-                        bool flag = false;
+                        bool dayFound = false;
                         foreach (string v in arrDays)
                         {
                             foreach (int i in arr)
@@ -242,7 +242,7 @@ namespace PI.EscalationBusiness
                                 if (Convert.ToInt32(v) >= i && i > (int)alertDate.DayOfWeek)
                                 {
                                     days = Convert.ToInt32(v) - (int)alertDate.DayOfWeek;
-                                    flag = true;
+                                    dayFound = true;
                                     break;
                                 }
                                 else
@@ -263,7 +263,7 @@ namespace PI.EscalationBusiness
                                     }
                                 }
                             }
-                            if (flag)
+                            if (dayFound)
                             {
                                 break;
                             }
@@ -447,7 +447,7 @@ namespace PI.EscalationBusiness
             try
             {
                 DataTable dt = new DataTable();
-                List<CH_tblEmployeeBasics> CH_tblEmployeeBasics = new List<CH_tblEmployeeBasics>();
+                List<CH_tblEmployeeBasics> employees = new List<CH_tblEmployeeBasics>();
                 // Group members are loaded only for a positive group id. With 0 the list holds at
                 // most the allocator or executor added below.
                 if (ID_PI_UserGroup > 0)
@@ -455,7 +455,7 @@ namespace PI.EscalationBusiness
                     dt = loData.GetUserDetailsDetails(ID_PI_UserGroup, TaskID, InspectionID, DocumentID, 0, 0);
                     if (dt.Rows.Count > 0)
                     {
-                        CH_tblEmployeeBasics = dt.AsEnumerable().Select(item => new CH_tblEmployeeBasics()
+                        employees = dt.AsEnumerable().Select(item => new CH_tblEmployeeBasics()
                         {
                             EmployeeId = item.Field<int>("EmployeeId"),
                             EmailId = item.Field<string>("EmailId"),
@@ -471,36 +471,36 @@ namespace PI.EscalationBusiness
                     // values must match the enum member names exactly.
                     if (Recipient == Entity.Recipient.Allocator.ToString() && AllocatorID > 0)
                     {
-                        CH_tblEmployeeBasics.Add(new CH_tblEmployeeBasics() { EmployeeId = Convert.ToInt32(AllocatorID) });
+                        employees.Add(new CH_tblEmployeeBasics() { EmployeeId = Convert.ToInt32(AllocatorID) });
                     }
                     if (Recipient == Entity.Recipient.ActionExecutor.ToString() && ResponsibleID > 0)
                     {
-                        CH_tblEmployeeBasics.Add(new CH_tblEmployeeBasics() { EmployeeId = Convert.ToInt32(ResponsibleID) });
+                        employees.Add(new CH_tblEmployeeBasics() { EmployeeId = Convert.ToInt32(ResponsibleID) });
                     }
-                    if (CH_tblEmployeeBasics.Count > 0)
+                    if (employees.Count > 0)
                     {
-                        CH_tblEmployeeBasics = CH_tblEmployeeBasics.Distinct().ToList();
+                        employees = employees.Distinct().ToList();
                         // Each array gets one slot more than there are employees, and that last
                         // slot is kept free for the address configured on the workflow step. When
                         // no address is configured it stays null (or 0 in the id array), so
                         // readers of these arrays must allow for that.
-                        string[] emailIds = new string[CH_tblEmployeeBasics.Count + 1];
-                        string[] userNames = new string[CH_tblEmployeeBasics.Count + 1];
-                        int[] userIDs = new int[CH_tblEmployeeBasics.Count + 1];
-                        for (int i = 0; i < CH_tblEmployeeBasics.Count; i++)
+                        string[] emailIds = new string[employees.Count + 1];
+                        string[] userNames = new string[employees.Count + 1];
+                        int[] userIDs = new int[employees.Count + 1];
+                        for (int i = 0; i < employees.Count; i++)
                         {
-                            int userId = CH_tblEmployeeBasics[i].EmployeeId;
+                            int userId = employees[i].EmployeeId;
                             userIDs[i] = userId;
                             //User may without email
-                            if (String.IsNullOrEmpty(CH_tblEmployeeBasics[i].EmailId))
+                            if (String.IsNullOrEmpty(employees[i].EmailId))
                             {
                                 emailIds[i] = pidev.CH_tblEmployeeBasics.Where(a => a.EmployeeId.Equals(userId)).Select(a => a.EmailId).FirstOrDefault();
                                 userNames[i] = pidev.CH_tblEmployeeBasics.Where(a => a.EmployeeId.Equals(userId)).Select(a => a.EmployeeName).FirstOrDefault();
                             }
                             else
                             {
-                                emailIds[i] = CH_tblEmployeeBasics[i].EmailId;
-                                userNames[i] = CH_tblEmployeeBasics[i].EmployeeName;
+                                emailIds[i] = employees[i].EmailId;
+                                userNames[i] = employees[i].EmployeeName;
                             }
                         }
                         userItemDetails.emailIDs = emailIds;

@@ -151,11 +151,11 @@ namespace PI.EscalationBusiness
                                     // used when either lookup finds nothing, and in that case
                                     // UserIds keeps 0 for this slot.
                                     string Username = context.CH_tblEmployeeBasics.Where(a => a.EmailId.Equals(EmailId)).Select(a => a.EmployeeName).FirstOrDefault();
-                                    int UserIds1 = context.CH_tblEmployeeBasics.Where(a => a.EmailId.Equals(EmailId)).Select(a => a.EmployeeId).FirstOrDefault();
-                                    if ((!string.IsNullOrEmpty(Username)) && UserIds1 > 0)
+                                    int matchedUserId = context.CH_tblEmployeeBasics.Where(a => a.EmailId.Equals(EmailId)).Select(a => a.EmployeeId).FirstOrDefault();
+                                    if ((!string.IsNullOrEmpty(Username)) && matchedUserId > 0)
                                     {
                                         details.userNames[i] = Username;
-                                        details.UserIds[i] = UserIds1;
+                                        details.UserIds[i] = matchedUserId;
                                     }
                                     else 
                                     {

@@ -206,8 +206,8 @@ namespace PI.EscalationBusiness
                     if (escalation != null)
                     {
                         dtVale = loData.GetEscalationWorkFlowDetails(escalation.ID_PI_EscalationNCWorkFlow.Value, escalationExecution.ID_PI_EscalationWorkFlowDetails.Value);
-                        DataTable dtExcalationAundiance = loData.GetEscalationWorkFlowDetailsAndAudiences(escalation.ID_PI_EscalationNCWorkFlow.Value, escalationExecution.ID_PI_EscalationWorkFlowDetails.Value);
-                        List<EscalationAudience> excalationUserGroup = dtExcalationAundiance.AsEnumerable().Select(item => new EscalationAudience
+                        DataTable dtEscalationAudiences = loData.GetEscalationWorkFlowDetailsAndAudiences(escalation.ID_PI_EscalationNCWorkFlow.Value, escalationExecution.ID_PI_EscalationWorkFlowDetails.Value);
+                        List<EscalationAudience> escalationAudiences = dtEscalationAudiences.AsEnumerable().Select(item => new EscalationAudience
                         {
                             Recipient = item.Field<string>("Recipient"),
                             EmailId = item.Field<string>("EmailId"),
@@ -217,7 +217,7 @@ namespace PI.EscalationBusiness
                         // Every notification type row of the workflow detail is collected into one
                         // array on a single detail object. The other fields come from the first
                         // row.
-                        EscalationWorkFlowDetail escalationWorkFlowDetal = dtVale.AsEnumerable().Select(item => new EscalationWorkFlowDetail
+                        EscalationWorkFlowDetail escalationWorkFlowDetail = dtVale.AsEnumerable().Select(item => new EscalationWorkFlowDetail
                         {
                             EmailId = item.Field<string>("EmailId"),
                             EmailTemplates = item.Field<Nullable<long>>("ID_PI_EmailTemplates"),
@@ -225,9 +225,9 @@ namespace PI.EscalationBusiness
                             RecipientType = item.Field<string>("RecipientType"),
                             NotificationType = dtVale.AsEnumerable().Select(r => r.Field<string>("NotificationType")).ToArray()
                         }).FirstOrDefault();
-                        if (escalationWorkFlowDetal != null)
+                        if (escalationWorkFlowDetail != null)
                         {
-                            isSendExecuted = SendEscalationExecution(escalationWorkFlowDetal, excalationUserGroup, escalation);
+                            isSendExecuted = SendEscalationExecution(escalationWorkFlowDetail, escalationAudiences, escalation);
                         }
                         // The entry is stamped as actioned and kept active whether or not the mail
                         // was sent. The caller still only records execution info when the send
@@ -276,7 +276,7 @@ namespace PI.EscalationBusiness
                         EscaltionWorkflowDetailID = item.Field<long>("ID_PI_EscalationWorkFlowDetails")
                     }).FirstOrDefault();
 
-                    List<EscalationWorkFlowDetail> excalationUserGroup = loData1.GetEscalationWorkFlowDetailsAndAudiences(escalationExecution.ID_PI_EscalationWorkFlow, escalationExecution.ID_PI_EscalationWorkFlowDetails.Value)
+                    List<EscalationWorkFlowDetail> escalationAudiences = loData1.GetEscalationWorkFlowDetailsAndAudiences(escalationExecution.ID_PI_EscalationWorkFlow, escalationExecution.ID_PI_EscalationWorkFlowDetails.Value)
                         .AsEnumerable()
                         .Select(item => new EscalationWorkFlowDetail
                         {
@@ -296,7 +296,7 @@ namespace PI.EscalationBusiness
                         EmailBusiness loEmailBusiness = new EmailBusiness();
                         // Each matching row adds its addresses to those of the earlier TO or CC
                         // rows.
-                        foreach (EscalationWorkFlowDetail item in excalationUserGroup) //Execute Foreach Block For Notification Template TO And CC
+                        foreach (EscalationWorkFlowDetail item in escalationAudiences) //Execute Foreach Block For Notification Template TO And CC
                         {
 
                             if (item.RecipientType == "TO")
@@ -326,10 +326,10 @@ namespace PI.EscalationBusiness
                         // executed. The caller then records it so that it does not stay due.
                         if (!string.IsNullOrEmpty(strTo))
                         {
-                            string InspsectionMAilTemplate = loData1.InspectionEscalationMail(ProjectDetails.ProjectId);
+                            string inspectionMailContent = loData1.InspectionEscalationMail(ProjectDetails.ProjectId);
                             // Only the first summarized template configured for the workflow is
                             // used.
-                            long MailId = loEmailBusiness.SendInspectionEscalationEmail(strTo, strCC, escalation.ClientId, ProjectDetails.ProjectCode, ProjectDetails.PIServiceTypeID.GetValueOrDefault(), InspsectionMAilTemplate, notificationTemplate[0].ID_PI_EmailTemplate);
+                            long MailId = loEmailBusiness.SendInspectionEscalationEmail(strTo, strCC, escalation.ClientId, ProjectDetails.ProjectCode, ProjectDetails.PIServiceTypeID.GetValueOrDefault(), inspectionMailContent, notificationTemplate[0].ID_PI_EmailTemplate);
                             if (MailId > 0)
                             {
                                 isSendExecuted = true;
@@ -383,7 +383,7 @@ namespace PI.EscalationBusiness
                         EscaltionWorkflowDetailID = item.Field<long>("ID_PI_EscalationWorkFlowDetails")
                     }).ToList();
 
-                List<EscalationWorkFlowDetail> excalationUserGroup = loData.GetEscalationWorkFlowDetailsAndAudiences(escalationExecution.ID_PI_EscalationWorkFlow, escalationExecution.ID_PI_EscalationWorkFlowDetails.Value)
+                List<EscalationWorkFlowDetail> escalationAudiences = loData.GetEscalationWorkFlowDetailsAndAudiences(escalationExecution.ID_PI_EscalationWorkFlow, escalationExecution.ID_PI_EscalationWorkFlowDetails.Value)
                     .AsEnumerable()
                     .Select(item => new EscalationWorkFlowDetail
                     {
@@ -396,7 +396,7 @@ namespace PI.EscalationBusiness
                 foreach (var escalation in ListEscalation)
                 {
                     // Without any audience rows, no summary is attempted for any category.
-                    if (excalationUserGroup.Count > 0)
+                    if (escalationAudiences.Count > 0)
                     {
                         // A summary is sent when notification rules are configured for this
                         // category. Inspection ("INS") rows are sent regardless of those rules, and
@@ -404,11 +404,11 @@ namespace PI.EscalationBusiness
                         // last send.
                         if (loData.CheckNotificationRulesConfigured(escalationExecution.ID_PI_EscalationWorkFlowDetails.GetValueOrDefault(0), escalation.NotificationFor))
                         {
-                            isSendExecuted = ExecuteSummarizedEscalation(excalationUserGroup, escalation, escalationExecution.ID_PI_EscalationWorkFlowDetails.GetValueOrDefault(0));
+                            isSendExecuted = ExecuteSummarizedEscalation(escalationAudiences, escalation, escalationExecution.ID_PI_EscalationWorkFlowDetails.GetValueOrDefault(0));
                         }
                         else if (escalation.NotificationFor == "INS")
                         {
-                            isSendExecuted = ExecuteSummarizedEscalation(excalationUserGroup, escalation, escalationExecution.ID_PI_EscalationWorkFlowDetails.GetValueOrDefault(0));
+                            isSendExecuted = ExecuteSummarizedEscalation(escalationAudiences, escalation, escalationExecution.ID_PI_EscalationWorkFlowDetails.GetValueOrDefault(0));
                         }                        
                     }
                 }
@@ -444,8 +444,8 @@ namespace PI.EscalationBusiness
                     }
                     if (escalationExecution != null && escalationExecution.ID_PI_EscalationWorkFlow > 0)
                     {
-                        EscalationWorkFlowDetail linotification = GetEscalationWorkFlowDetail(escalationExecution.ID_PI_EscalationWorkFlow, escalationExecution.ID_PI_EscalationWorkFlowDetails.Value);
-                        if (linotification != null && documents != null)
+                        EscalationWorkFlowDetail workFlowDetail = GetEscalationWorkFlowDetail(escalationExecution.ID_PI_EscalationWorkFlow, escalationExecution.ID_PI_EscalationWorkFlowDetails.Value);
+                        if (workFlowDetail != null && documents != null)
                         {
                             // The client ID comes from the workflow's client, and that value must
                             // be non-null for the .Value projection.
@@ -454,19 +454,19 @@ namespace PI.EscalationBusiness
                             // Each notification type gets its own template and its own round of
                             // mails. The method returns on the first type whose mail is recorded
                             // and whose entry update succeeds.
-                            for (int i = 0; i < linotification.NotificationType.Length; i++)
+                            for (int i = 0; i < workFlowDetail.NotificationType.Length; i++)
                             {
-                                CH.Data.PI_EmailTemplate templatesettings = GetMailTemplate(NotificationFileMessage, linotification.NotificationType[i], linotification.EmailTemplates);
+                                CH.Data.PI_EmailTemplate templatesettings = GetMailTemplate(NotificationFileMessage, workFlowDetail.NotificationType[i], workFlowDetail.EmailTemplates);
                                 if (templatesettings != null && templatesettings.ID > 0)
                                 {
                                     EmailBusiness loEmailBLL = new EmailBusiness();
-                                    UserItemDetails userItemDetails = GetUserIds(linotification.Recipient, linotification.ID_PI_UserGroup.Value, documents.CreatorUserId.Value, 0, null, null, new Guid(escalationExecution.ID_PI_Documents), linotification.EmailId);
+                                    UserItemDetails userItemDetails = GetUserIds(workFlowDetail.Recipient, workFlowDetail.ID_PI_UserGroup.Value, documents.CreatorUserId.Value, 0, null, null, new Guid(escalationExecution.ID_PI_Documents), workFlowDetail.EmailId);
                                     int ArrayLength = userItemDetails.emailIDs.Length;
                                     // For the Consultant recipient, the document's AlertEmailTo
                                     // address replaces the last resolved recipient, and the
                                     // salutation becomes generic. For example, with three resolved
                                     // addresses, index 2 is overwritten.
-                                    if (linotification.Recipient == Entity.Recipient.Consultant.ToString())
+                                    if (workFlowDetail.Recipient == Entity.Recipient.Consultant.ToString())
                                     {
                                         if (!string.IsNullOrEmpty(documents.AlertEmailTo))
                                         {

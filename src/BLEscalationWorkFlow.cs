@@ -178,10 +178,10 @@ namespace PI.EscalationBusiness
         {
             using (PI.Data.pidevEntities dataContext = new pidevEntities())
             {
-                Int64 uniquename = dataContext.PI_EscalationWorkFlow.Where(a => a.Name.ToLower() == name.ToLower() && a.ID != ID).Select(a => a.ID).FirstOrDefault();
+                Int64 existingId = dataContext.PI_EscalationWorkFlow.Where(a => a.Name.ToLower() == name.ToLower() && a.ID != ID).Select(a => a.ID).FirstOrDefault();
                 // This relies on ID 0 never being a stored key, because FirstOrDefault yields 0
                 // when nothing matches.
-                if (uniquename == 0)
+                if (existingId == 0)
                 {
                     return true;
                 }

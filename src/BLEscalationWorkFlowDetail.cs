@@ -97,7 +97,7 @@ namespace PI.EscalationBusiness
                 DataTable dtVale = loData.GetAllEscalationWorkflowDetails(escalationWorkFlowID);
                 if (dtVale.Rows.Count >= 1)
                 {
-                    var userDetails = (from item in dtVale.AsEnumerable()
+                    var workFlowDetails = (from item in dtVale.AsEnumerable()
                                        select new EscalationWorkFlowDetail
                                        {
                                            ID = item.Field<long>("ID"),
@@ -106,7 +106,7 @@ namespace PI.EscalationBusiness
                                            ID_PI_UserGroup = item.Field<long?>("ID_PI_UserGroup"),
 
                                        }).ToList();
-                    details.AllEscalationWorkFlowDetails = userDetails;
+                    details.AllEscalationWorkFlowDetails = workFlowDetails;
                 }
 
                 return details;
