@@ -361,7 +361,7 @@ namespace PI.EscalationBusiness
                                             // the first id is null. The User and user-group pushes
                                             // are not checked this way.
                                             if (notificationContent[0] != null)
-                                                BLPushNotification.SavePushNotification(notificationContent, businessVerticalId, lstBPMS[0].AgendamentorId_CH_tblagendamentor, template[0].EntityID, ProjectId, lstBPM[x].EmployeeId_CH_tblEmployeeBasics.Value, template[0].ProductId, "INS", "U", lstBPM[x].ID_PI_BPMDefinitionActivites, lstBPM[x].ID, "INSCRE");
+                                                BLPushNotification.SavePushNotification(notificationContent, businessVerticalId, lstBPMS[0].AgendamentorId_CH_tblagendamentor, template[0].EntityID, ProjectId, lstBPM[x].EmployeeId_CH_tblEmployeeBasics.Value, template[0].ProductId, "INS", NotificationUnReadStatus, lstBPM[x].ID_PI_BPMDefinitionActivites, lstBPM[x].ID, "INSCRE");
                                         }
 
                                     }
@@ -378,7 +378,7 @@ namespace PI.EscalationBusiness
                                             }
 
                                             if (notificationContent[0] != null)
-                                                BLPushNotification.SavePushNotification(notificationContent, businessVerticalId, lstBPMS[0].AgendamentorId_CH_tblagendamentor, template[0].EntityID, ProjectId, supervisorId, template[0].ProductId, "INS", "U", lstBPM[n].ID_PI_BPMDefinitionActivites, lstBPM[n].ID, "INSCRE");
+                                                BLPushNotification.SavePushNotification(notificationContent, businessVerticalId, lstBPMS[0].AgendamentorId_CH_tblagendamentor, template[0].EntityID, ProjectId, supervisorId, template[0].ProductId, "INS", NotificationUnReadStatus, lstBPM[n].ID_PI_BPMDefinitionActivites, lstBPM[n].ID, "INSCRE");
                                         }
                                     }
 
@@ -387,7 +387,7 @@ namespace PI.EscalationBusiness
                                         // creatorUSerID.Value throws if the project has no
                                         // creator, since FirstOrDefault gives null for a missing
                                         // project row.
-                                        BLPushNotification.SavePushNotification(notificationContent, businessVerticalId, lstBPMS[0].AgendamentorId_CH_tblagendamentor, template[0].EntityID, ProjectId, creatorUSerID.Value, template[0].ProductId, "INS", "U", lstBPMS[0].ID_PI_BPMDefinitionActivites, lstBPMS[0].ID, "INSCRE");
+                                        BLPushNotification.SavePushNotification(notificationContent, businessVerticalId, lstBPMS[0].AgendamentorId_CH_tblagendamentor, template[0].EntityID, ProjectId, creatorUSerID.Value, template[0].ProductId, "INS", NotificationUnReadStatus, lstBPMS[0].ID_PI_BPMDefinitionActivites, lstBPMS[0].ID, "INSCRE");
                                     }
                                     if (lstwork[i].ID_PI_UserGroup != null)
                                     {
@@ -410,7 +410,7 @@ namespace PI.EscalationBusiness
                                             }
                                             for (int b = 0; b < lstEmp.Count; b++)
                                             {
-                                                BLPushNotification.SavePushNotification(notificationContent, businessVerticalId, lstBPMS[0].AgendamentorId_CH_tblagendamentor, template[0].EntityID, ProjectId, lstEmp[b].EmployeeId, template[0].ProductId, "INS", "U", lstBPMS[0].ID_PI_BPMDefinitionActivites, lstBPMS[0].ID, "INSCRE");
+                                                BLPushNotification.SavePushNotification(notificationContent, businessVerticalId, lstBPMS[0].AgendamentorId_CH_tblagendamentor, template[0].EntityID, ProjectId, lstEmp[b].EmployeeId, template[0].ProductId, "INS", NotificationUnReadStatus, lstBPMS[0].ID_PI_BPMDefinitionActivites, lstBPMS[0].ID, "INSCRE");
                                             }
                                         }
                                     }

@@ -116,7 +116,7 @@ namespace PI.EscalationBusiness
                         isSuccess = BLPushNotification.SavePushNotification(result, escalationExecutionDetail.businessVerticalId,
                             escalationExecutionDetail.AgendamentorId_CH_tblAgendamentor,
                             escalationExecutionDetail.EntityId_PI_Entity, escalationExecutionDetail.ProjectId, userID, escalationExecutionDetail.ProductID,
-                            NotificationCode, "U", escalationExecutionDetail.ID_PI_BPMDefinitionActivites, escalationExecutionDetail.ID_PI_BPMDefinitionActivites,
+                            NotificationCode, NotificationUnReadStatus, escalationExecutionDetail.ID_PI_BPMDefinitionActivites, escalationExecutionDetail.ID_PI_BPMDefinitionActivites,
                             inspectionType);
                     }
                 }
